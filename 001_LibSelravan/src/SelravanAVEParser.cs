@@ -239,12 +239,12 @@ namespace LibSelravan
 								sessionLocked=true;								// Locking session (on-line HA protocol)
 	
 								// Prepare HTL OK DOMINA-Plus message for OK read response
-								DominaPlusCommand command=new DominaPlusCommand("htl");
+								DominaPlusCommand replyCommand=new DominaPlusCommand("htl");
 								List<DominaPlusRecord> newrecords=new List<DominaPlusRecord>();
 								DominaPlusRecord newrecord=new DominaPlusRecord();
 								newrecord.addField("OK");
 								newrecords.Add(newrecord);
-								DominaPlusMessage htlmessage=new DominaPlusMessage(command, msg.getParameters(), newrecords);
+								DominaPlusMessage htlmessage=new DominaPlusMessage(replyCommand, msg.getParameters(), newrecords);
 
 								// Adding DOMINA-Plus lock response message (OK) to DOMINA-Plus messages to be sent.
 								ret.Add(htlmessage.toByteArray());
@@ -252,12 +252,12 @@ namespace LibSelravan
 							else
 							{
 								// Prepare HTL BUSY DOMINA-Plus message for lock while already locked response
-								DominaPlusCommand command=new DominaPlusCommand("htl");
+								DominaPlusCommand replyCommand=new DominaPlusCommand("htl");
 								List<DominaPlusRecord> newrecords=new List<DominaPlusRecord>();
 								DominaPlusRecord newrecord=new DominaPlusRecord();
 								newrecord.addField("BUSY");
 								newrecords.Add(newrecord);
-								DominaPlusMessage htlmessage=new DominaPlusMessage(command, msg.getParameters(), newrecords);
+								DominaPlusMessage htlmessage=new DominaPlusMessage(replyCommand, msg.getParameters(), newrecords);
 
 								// Adding DOMINA-Plus lock response message (BUSY) to DOMINA-Plus messages to be sent.
 								ret.Add(htlmessage.toByteArray());
@@ -271,12 +271,12 @@ namespace LibSelravan
 								sessionLocked=false;							// Unlocking session (on-line HA protocol)
 	
 								// Prepare HTL OK DOMINA-Plus message for OK read response
-								DominaPlusCommand command=new DominaPlusCommand("htl");
+								DominaPlusCommand replyCommand=new DominaPlusCommand("htl");
 								List<DominaPlusRecord> newrecords=new List<DominaPlusRecord>();
 								DominaPlusRecord newrecord=new DominaPlusRecord();
 								newrecord.addField("OK");
 								newrecords.Add(newrecord);
-								DominaPlusMessage htlmessage=new DominaPlusMessage(command, msg.getParameters(), newrecords);
+								DominaPlusMessage htlmessage=new DominaPlusMessage(replyCommand, msg.getParameters(), newrecords);
 
 								// Adding DOMINA-Plus unlock response message (OK) to DOMINA-Plus messages to be sent.
 								ret.Add(htlmessage.toByteArray());
@@ -284,12 +284,12 @@ namespace LibSelravan
 							else
 							{
 								// Prepare HTL BAD DOMINA-Plus message for unlock while already unlocked response
-								DominaPlusCommand command=new DominaPlusCommand("htl");
+								DominaPlusCommand replyCommand=new DominaPlusCommand("htl");
 								List<DominaPlusRecord> newrecords=new List<DominaPlusRecord>();
 								DominaPlusRecord newrecord=new DominaPlusRecord();
 								newrecord.addField("BAD");
 								newrecords.Add(newrecord);
-								DominaPlusMessage htlmessage=new DominaPlusMessage(command, msg.getParameters(), newrecords);
+								DominaPlusMessage htlmessage=new DominaPlusMessage(replyCommand, msg.getParameters(), newrecords);
 
 								// Adding DOMINA-Plus unlock response message (BAD) to DOMINA-Plus messages to be sent.
 								ret.Add(htlmessage.toByteArray());
