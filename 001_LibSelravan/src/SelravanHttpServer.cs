@@ -51,7 +51,7 @@ namespace LibSelravan
 
         public bool getStatus()
         {
-            return this.isStarted;
+            return this.bHttpServerRunning;
         }
 
         public int getActiveConnections()
@@ -137,11 +137,13 @@ namespace LibSelravan
                         case "readplantcode":
                             {
                                 Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " Received READ CARD PLANTCODE command");
+                                String plantCode = "card_not_present";
                                 if (this.selravanSerialManager != null)
                                 {
                                     if (this.selravanSerialManager.isCardPresent())
                                     {
                                         this.selravanSerialManager.readCardPlantCode();
+                                        plantCode = this.selravanSerialManager.getCardInfo().plantCode.ToString("X4");
                                     }
                                     else
                                     {
@@ -149,7 +151,7 @@ namespace LibSelravan
                                     }
                                 }
 
-                                returnString = "{\"" + key + "\":\"8000\"}";
+                                returnString = "{\"" + key + "\":\"" + plantCode + "\"}";
                                 break;
                             }
                         default:

@@ -1263,7 +1263,7 @@ namespace LibSelravan
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                _cardInfo.plantCode = (ushort)((rispo[3]<<8+rispo[2]));
+                _cardInfo.floorNumber = (Byte)((rispo[5] & 0x0f) + 1);
                 if(!bEventHandlerSuspended)
                 {
                     this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, ((Int32)1), _cardInfo, "CARD FLOOR NUMBER : " + ((rispo[5] & 0x0f) + 1).ToString("D4"));
@@ -1271,10 +1271,10 @@ namespace LibSelravan
             }
             else
             {
-                _cardInfo.plantCode = 0;
+                _cardInfo.floorNumber = 0;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, ((Int32)0), _cardInfo, "CARD PLANT CODE: NAK");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, ((Int32)0), _cardInfo, "CARD FLOOR NUMBER: NAK");
                 }
             }
         }
@@ -2701,19 +2701,21 @@ namespace LibSelravan
 
         private void internalCommandWriteCommonAreasAbilBitmap(ulong serviceCommonAreasAbilBitmap)
         {
-            uint lowWord = (uint)(serviceCommonAreasAbilBitmap & 0xffff);
+            // Low 32 bits to word 18 (0x48), high 32 bits to word 19 (0x4C), least significant byte
+            // first, as the readers of the bitmap take them.
+            uint lowWord = (uint)(serviceCommonAreasAbilBitmap & 0xffffffff);
             uint highWord = (uint)(serviceCommonAreasAbilBitmap >> 32);
             bool nak;
             string serviceResidenceabilitationString = "";
             Byte[] serviceResidenceabilitationValueLow_Byte = System.BitConverter.GetBytes(lowWord);
-            Byte[] parameter = new Byte[] { 0x48, serviceResidenceabilitationValueLow_Byte[3], serviceResidenceabilitationValueLow_Byte[2], serviceResidenceabilitationValueLow_Byte[1], serviceResidenceabilitationValueLow_Byte[0] };
-            Byte[] cmd = buildCommand(0x03, parameter);
+            Byte[] parameter = new Byte[] { 0x48, serviceResidenceabilitationValueLow_Byte[0], serviceResidenceabilitationValueLow_Byte[1], serviceResidenceabilitationValueLow_Byte[2], serviceResidenceabilitationValueLow_Byte[3] };
+            Byte[] cmd = buildCommand(0x13, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
                 Byte[] serviceResidenceabilitationValueHigh_Byte = System.BitConverter.GetBytes(highWord);
-                Byte[] parameter2 = new Byte[] { 0x48, serviceResidenceabilitationValueHigh_Byte[3], serviceResidenceabilitationValueHigh_Byte[2], serviceResidenceabilitationValueHigh_Byte[1], serviceResidenceabilitationValueHigh_Byte[0] };
-                Byte[] cmd2 = buildCommand(0x03, parameter2);
+                Byte[] parameter2 = new Byte[] { 0x4C, serviceResidenceabilitationValueHigh_Byte[0], serviceResidenceabilitationValueHigh_Byte[1], serviceResidenceabilitationValueHigh_Byte[2], serviceResidenceabilitationValueHigh_Byte[3] };
+                Byte[] cmd2 = buildCommand(0x13, parameter2);
                 Byte[] rispo2 = sendCommandAndWaitResponse(cmd2, out nak);
                 if (nak == false)
                 {

@@ -70,7 +70,7 @@ namespace SelravanManager
             globalSelravanSerialManager = new SelravanSerialManager(optionCOMName, optionBaudrate, optionDataBits, optionParity, optionStopBits);
             // The handler is registered before start() so that the port-open result raised during
             // startup is not missed.
-            globalSelravanSerialManager.addEventHandler(new CommandCompletedEventHandler(customCommandResultEventHandler));
+            globalSelravanSerialManager.addEventHandler(new SelravanSerialManager.CommandCompletedEventHandler(customCommandResultEventHandler));
             globalSelravanSerialManager.setDebug(true);
             globalSelravanSerialManager.start();
 
@@ -152,7 +152,7 @@ namespace SelravanManager
             switch (eventOrCommandType)
             {
                 //Serial port opened successfully
-                case SelravanCommandType.SET_PORT_OPEN_RESULT:
+                case SelravanCommandType.EventPortOpened:
                     if (globalMainForm != null)
                     {
                             globalMainForm.BeginInvoke(globalMainForm.delegateUpdateSerialPortStatusInstance, true);
@@ -160,7 +160,7 @@ namespace SelravanManager
                     break;
 
                 //Serial port closed
-                case SelravanCommandType.SET_PORT_CLOSE_RESULT:
+                case SelravanCommandType.EventPortClosed:
                     if (globalMainForm != null)
                     {
                         globalMainForm.BeginInvoke(globalMainForm.delegateUpdateSerialPortStatusInstance, false);
@@ -168,7 +168,7 @@ namespace SelravanManager
                     break;
 
                 //Operation to establish communication with device completed successfully
-                case SelravanCommandType.SET_RESET_RESULT:
+                case SelravanCommandType.EventCardPresent:
                     if (globalMainForm != null)
                     {
                         globalMainForm.BeginInvoke(globalMainForm.delegateUpdateCardStatusInstance, true);
@@ -176,7 +176,7 @@ namespace SelravanManager
                     break;
 
                 //Operation to establish communication with device failed to complete successfully
-                case SelravanCommandType.SET_RESET_ERROR:
+                case SelravanCommandType.EventCardRemoved:
                     if (globalMainForm != null)
                     {
                         globalMainForm.BeginInvoke(globalMainForm.delegateUpdateCardStatusInstance, false);
