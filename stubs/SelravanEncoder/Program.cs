@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace SelravanEncoder
 {
-    public static class Program
+    internal static class Program
     {
         /// <summary>
         /// SelravanEncoder.exe linkPath cardFile: the card starts on the reader. Lines typed on the
