@@ -184,8 +184,11 @@ namespace Selravan.Tests
                 }
                 finally
                 {
-                    program.Kill();
-                    program.WaitForExit(5000);
+                    if (!program.HasExited)
+                    {
+                        program.Kill();
+                        program.WaitForExit(5000);
+                    }
                 }
             }
         }
