@@ -1154,14 +1154,14 @@ namespace LibSelravan
             bool nak;
             Byte[] parameter = new Byte[]{};
             parameter = new Byte[1];
-            // Byte address 24 is word 6, the validity start. If any of its bytes is 0xFF, the card
-            // is treated as having no start date.
+            // Byte address 24 is word 6, the validity start. Its bytes 2 to 4 hold the date, which
+            // carries no hour; if any of them is 0xFF, the card is treated as having no start date.
             parameter[0] = 24;
             Byte[] cmd = buildCommand(0x11, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                if ((rispo[2] == 0xFF) || (rispo[3] == 0xFF) || (rispo[4] == 0xFF) || (rispo[5] == 0xFF))
+                if ((rispo[3] == 0xFF) || (rispo[4] == 0xFF) || (rispo[5] == 0xFF))
                 {
                     _cardInfo.cardValidityFrom = DateTime.MinValue;
                     if(!bEventHandlerSuspended)
@@ -1171,7 +1171,7 @@ namespace LibSelravan
                 }
                 else
                 {
-                    _cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(((byte)rispo[5]), ((byte)rispo[4]), ((byte)rispo[3]), ((byte)rispo[2]), ((byte)0), ((byte)0));
+                    _cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(((byte)rispo[5]), ((byte)rispo[4]), ((byte)rispo[3]), ((byte)0), ((byte)0), ((byte)0));
                     if(!bEventHandlerSuspended)
                     {
                         this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, ((Int32)1), _cardInfo, "CARD START VALIDITY: " + _cardInfo.cardValidityFrom.ToString());

@@ -201,6 +201,7 @@ namespace LibSelravan
 
             if (tcpClient != null)
             {
+                String remoteEndPoint = tcpClient.Client.RemoteEndPoint?.ToString();
                 NetworkStream netStream = tcpClient.GetStream();
                 StreamReader sr = new StreamReader(netStream);
 
@@ -209,7 +210,7 @@ namespace LibSelravan
                     if (!isSocketConnected(tcpClient))
                     {
                         Console.ForegroundColor = ConsoleColor.Yellow;
-                        Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " TCP Connection with " + tcpClient.Client.RemoteEndPoint?.ToString() + " closed");
+                        Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " TCP Connection with " + remoteEndPoint + " closed");
                         break;
                     }
                     try
@@ -219,7 +220,7 @@ namespace LibSelravan
                         {
                             var pkPreviousColor = Console.ForegroundColor;
                             Console.ForegroundColor = ConsoleColor.Yellow;
-                            Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " [" + tcpClient.Client.RemoteEndPoint.ToString() + "] Received (" + tcpClient.Available.ToString() + " bytes)");
+                            Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " [" + remoteEndPoint + "] Received (" + tcpClient.Available.ToString() + " bytes)");
                             Console.ForegroundColor = pkPreviousColor;
 
                             byte[] buffer = new byte[tcpClient.Available];
@@ -239,7 +240,7 @@ namespace LibSelravan
                                     String bufferTag = binString.Substring(1, 3);
 
                                     Console.ForegroundColor = ConsoleColor.Yellow;
-                                    Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " [" + tcpClient.Client.RemoteEndPoint.ToString() + "] Extracted message of (" + msgComplete.Length.ToString() + ") bytes:" + binString);
+                                    Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " [" + remoteEndPoint + "] Extracted message of (" + msgComplete.Length.ToString() + ") bytes:" + binString);
 
                                     if (messageHandler != null)
                                     {

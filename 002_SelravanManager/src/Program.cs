@@ -167,7 +167,7 @@ namespace SelravanManager
                     }
                     break;
 
-                //Operation to establish communication with device completed successfully
+                //A card was put on the reader
                 case SelravanCommandType.EventCardPresent:
                     if (globalMainForm != null)
                     {
@@ -175,7 +175,7 @@ namespace SelravanManager
                     }
                     break;
 
-                //Operation to establish communication with device failed to complete successfully
+                //A card was taken off the reader
                 case SelravanCommandType.EventCardRemoved:
                     if (globalMainForm != null)
                     {

@@ -198,6 +198,27 @@ namespace Selravan.Tests
         }
 
         [Fact]
+        public void ClientThatResetsWithRepliesUnreadLeavesTheServerServing()
+        {
+            using (TcpClient leaving = new TcpClient())
+            {
+                leaving.Connect(IPAddress.Loopback, Servers.TCP_PORT);
+                byte[] read = DominaPlusClient.frame("HTL", new[] { "RC", "00" });
+                leaving.GetStream().Write(read, 0, read.Length);
+                // The OK reply (16 bytes) and the ECR frame arrive; closing with them unread resets
+                // the connection.
+                Servers.waitUntil(() => leaving.Available > 16);
+                leaving.Close();
+            }
+            Servers.waitUntil(() => servers.tcpServer.getActiveConnections() == 0);
+            using (DominaPlusClient client = new DominaPlusClient(servers))
+            {
+                client.send(DominaPlusClient.frame("HTL", lockRequest));
+                Assert.Equal("LK OK", client.next());
+            }
+        }
+
+        [Fact]
         public void CardPutOnAndTakenOffIsSentToTcpClients()
         {
             servers.card.encoder.cardPresent = false;

@@ -166,6 +166,27 @@ namespace Selravan.Tests
         }
 
         [Fact]
+        public void ValidityStartIsReadAndMovedAfterAWholeCardWrite()
+        {
+            using (CardOnReader r = new CardOnReader())
+            {
+                // The whole-card write puts 0xFF below the start date, in the lowest byte of word 6.
+                r.manager.writeWholeCard(r.manager.getCardInfo());
+                r.waitFor(e => e.type == SelravanCommandType.CommandWriteWholeCard && e.result == 1);
+                r.assertWord(6, 0x261214FF);
+
+                r.clear();
+                r.manager.readCardValidity();
+                r.waitFor(e => e.type == SelravanCommandType.CommandReadValidityEnd && e.result == 1);
+                Assert.Equal(new DateTime(2026, 12, 14), r.manager.getCardInfo().cardValidityFrom);
+
+                r.manager.changeCardValidity();
+                r.assertWord(5, 0x27010112);
+                r.assertWord(6, 0x26121500);
+            }
+        }
+
+        [Fact]
         public void CardTakenOffIsReportedAndCommandsAreThenDropped()
         {
             using (CardOnReader r = new CardOnReader())
