@@ -404,8 +404,7 @@ namespace LibSelravan
 					string field="";
 					DominaPlusRecord rec=null;
 					// Records are RS-separated and fields GS-separated; on RS the field text
-					// collected so far is not added to the finished record and carries into the
-					// next one, with the RS character itself appended to it.
+					// collected so far ends the finished record, and the next one starts empty.
 					for(; i<message.Length && message[i]!=ETX[0]; i++)			//extraction of fields (if any) and records (if any)
 					{
 						if(rec==null)
@@ -414,10 +413,15 @@ namespace LibSelravan
 						}
 						if(message[i]==RS[0])
 						{
+							if(field.Length>0)
+							{
+								rec.addField(field);
+							}
+							field="";
 							recordsList.Add(rec);
 							rec=new DominaPlusRecord();
 						}
-						if(message[i]==GS[0])
+						else if(message[i]==GS[0])
 						{
 							if(field.Length>0)
 							{

@@ -23,19 +23,21 @@ namespace LibSelravan
         {
             this.selravanSerialManager = selravanSerialManager;
             this.httpPort = port;
-
-            httpListener = new HttpListener();
-            httpListener.Prefixes.Add("http://*:" + httpPort + "/");
         }
 
         public void start()
         {
+            this.bKillThreads = false;
+            // The listener is made here, so that it takes the port set last.
+            httpListener = new HttpListener();
+            httpListener.Prefixes.Add("http://*:" + httpPort + "/");
             Thread t = new Thread(realRun);
             t.Start(httpListener);
         }
 
         public void stop()
         {
+            this.bKillThreads = true;
             if (this.bHttpServerRunning)
             {
                 if (httpListener != null)
@@ -97,6 +99,7 @@ namespace LibSelravan
                     Console.WriteLine("EXCEPTION IN GETCONTEXT ON HTTPLISTENER \n");
                 }
             }
+            this.bHttpServerRunning = false;
 
         }
 

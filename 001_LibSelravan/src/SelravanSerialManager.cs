@@ -26,8 +26,8 @@ namespace LibSelravan
         public Int32 passedStopBits = DEFAULT_STOPBITS;
         public SerialPort comport;
         /// <summary>
-        /// This flag is the only guard around pengindCommands. Callers and the polling thread check
-        /// it and set it themselves, and no lock is taken.
+        /// This flag guards pengindCommands. Callers and the polling thread check it and set it
+        /// while they hold the lock on pengindCommands, so only one of them has the list at a time.
         /// </summary>
         public Boolean bCommandsQueueLocked = false;
         public Boolean stopPolling = false;
@@ -97,6 +97,9 @@ namespace LibSelravan
         {
             // Only configures the port object. Nothing is opened until start() is called.
             setSerialPortSettings(portName,baudRate,dataBits,parity,stopBits);
+            // The cached card starts empty, so field commands that run before the first whole-card
+            // read have a card to update.
+            setCardStructure(rawMap);
         }
 
         /// <summary>
@@ -546,8 +549,7 @@ namespace LibSelravan
 
         public SelravanRawMap getLastCardStructure()
         {
-            // Throws if no card has been parsed yet, because _cardInfo is still null until the
-            // first call to setCardStructure.
+            // Before the first whole-card read this is the empty map set up by the constructor.
             return _cardInfo.rawMap;
         }
 
@@ -771,12 +773,15 @@ namespace LibSelravan
                 Thread.Sleep(10);
                 tentativi++;
             }
-            if (!this.bCommandsQueueLocked)
+            lock (this.pengindCommands)
             {
-                this.bCommandsQueueLocked = true;
-                this.pengindCommands.Add(cmd);
-                this.bCommandsQueueLocked = false;
-                return true;
+                if (!this.bCommandsQueueLocked)
+                {
+                    this.bCommandsQueueLocked = true;
+                    this.pengindCommands.Add(cmd);
+                    this.bCommandsQueueLocked = false;
+                    return true;
+                }
             }
             return false;
         } 
@@ -821,7 +826,10 @@ namespace LibSelravan
                             {
                                 System.Threading.Thread.Sleep(10);
                             }
-                            this.bCommandsQueueLocked = true;
+                            lock (this.pengindCommands)
+                            {
+                                this.bCommandsQueueLocked = true;
+                            }
                             foreach (SelravanSerialCommand cmd in this.pengindCommands)
                             {
                                 if (bDebug)
@@ -877,6 +885,7 @@ namespace LibSelravan
                                         case SelravanCommandType.CommandWriteServiceFloorsAbilBitmap: this.internalCommandWriteServiceFloorsAbilBitmap((ushort)cmd.args[0]); break;
                                         case SelravanCommandType.CommandWriteCommonAreasAbilBitmap: this.internalCommandWriteCommonAreasAbilBitmap(Convert.ToUInt64(cmd.args[0])); break;
                                         case SelravanCommandType.CommandWriteWholeCard: this.internalCommandWriteWholeCard((uint[])cmd.args[0]); break;
+                                        case SelravanCommandType.CommandWriteWord: this.internalCommandWriteWord((Int32)cmd.args[0], (UInt32)cmd.args[1]); break;
                                         default:
                                             ConsoleColor oldColor = Console.ForegroundColor;
                                             Console.ForegroundColor = ConsoleColor.Red;
@@ -1317,7 +1326,7 @@ namespace LibSelravan
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                _cardInfo.subPlantCode = rispo[2];
+                _cardInfo.subPlantCode = (Byte)((rispo[2] >> 4) + 1);
                 if(!bEventHandlerSuspended)
                 {
                     this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)1), _cardInfo, "CARD SUBPLANT CODE: " + ((rispo[2] >> 4) + 1).ToString("D4"));
@@ -1468,7 +1477,7 @@ namespace LibSelravan
             }
             else
             {
-                _cardInfo.cardType = 0;
+                _cardInfo.masterPayAreaConfigured = 0;
                 this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterPayArea, ((Int32)0), _cardInfo, "CARD READ ERROR");
             }
         }
@@ -1871,7 +1880,7 @@ namespace LibSelravan
                     //Ad ogni modo rimediamo creando un nuovo array di byte, ricevuti dal comando e senza gli altri byte che abbiamo in sovrannumero
 
                     Byte[] cardRowData = new byte[buf.Length - cardDelimitersBeginningPosition[0]];
-                    for (int i = (cardDelimitersBeginningPosition[0] + 1); i < cardRowData.Length; i++)
+                    for (int i = (cardDelimitersBeginningPosition[0] + 1); i < buf.Length; i++)
                     {
                         cardRowData[i - (cardDelimitersBeginningPosition[0]+1)] = buf[i];
                     }
@@ -2048,7 +2057,7 @@ namespace LibSelravan
             }
             if (wordToWrite != -1)
             {
-                for (Int32 j = 0; (this.lastWritten == wordToWrite) && (j < 200); j++)
+                for (Int32 j = 0; (this.lastWritten != wordToWrite) && (j < 200); j++)
                 {
                     Thread.Sleep(10);
                 }
@@ -2063,6 +2072,8 @@ namespace LibSelravan
             {
                 Thread.Sleep(200);
                 this._cardInfo.rawMap.reinitializeWords();
+                // Each whole-card read puts a new snapshot in _cardInfo, which ends the wait below.
+                SelravanCardData cardInfoBeforeReRead = this._cardInfo;
                 Int32 tentativetrovoCarta = 0;
                 while (tentativetrovoCarta < 3)
                 {
@@ -2070,7 +2081,7 @@ namespace LibSelravan
                     SelravanSerialCommand cmd1 = new SelravanSerialCommand(SelravanCommandType.CommandReadWholeCard, new Object[] { });
                     this.addSingleCommandInQueue(cmd1);
                     writeCheckWaiting = 0;
-                    while (this._cardInfo.rawMap == null && writeCheckWaiting < 500)
+                    while (this._cardInfo == cardInfoBeforeReRead && writeCheckWaiting < 500)
                     {
                         ++writeCheckWaiting;
                         Thread.Sleep(10);
@@ -2098,7 +2109,7 @@ namespace LibSelravan
         /// <summary>
         /// Writes a card while bypassing the queue. It stops polling, waits for the thread to
         /// confirm with pollstopped, writes each differing word in 3 to 31 with up to 5 tries, then
-        /// re-reads the card to verify. Polling resumes only on the path that reaches verification.
+        /// re-reads the card to verify. Polling resumes on every return.
         /// </summary>
         public bool internalCommandNewWriteCard(SelravanCardData info)
         {
@@ -2153,7 +2164,7 @@ namespace LibSelravan
                 t++;
             }
             // Three failed reads give up before any write is attempted.
-            if (t == 3) { return false; }
+            if (t == 3) { this.stopPolling = false; return false; }
 
             for (Int32 i = 3; i < 32; i++)
             {
@@ -2172,6 +2183,7 @@ namespace LibSelravan
                     }
                     if (tentativi == 5)
                     {
+                        this.stopPolling = false;
                         return false;
                     }
                 }
@@ -2184,7 +2196,7 @@ namespace LibSelravan
                 System.Threading.Thread.Sleep(50);
                 t++;
             }
-            if (t == 3) { return false; }
+            if (t == 3) { this.stopPolling = false; return false; }
             
             Boolean bCardWriteVerifyResult = true;
             for (Int32 i = 3; i < 32; i++)
@@ -2238,14 +2250,14 @@ namespace LibSelravan
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.uniqueRoomCode = cardType;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteUniqueRoomCode, ((Int32)1), _cardInfo.uniqueRoomCode, "NEW CARD TYPE  : " + cardType.ToString());
+                this._cardInfo.cardType = (Byte)cardType;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, ((Int32)1), _cardInfo.cardType, "NEW CARD TYPE  : " + cardType.ToString());
                 return true;
             }
             else
             {
-                this._cardInfo.uniqueRoomCode = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteUniqueRoomCode, ((Int32)0), _cardInfo.uniqueRoomCode, "ERROR IN WRITING CARD TYPE  " + cardType.ToString());
+                this._cardInfo.cardType = 0;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, ((Int32)0), _cardInfo.cardType, "ERROR IN WRITING CARD TYPE  " + cardType.ToString());
                 return false;
             }
         }
@@ -2265,7 +2277,7 @@ namespace LibSelravan
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.subPlantCode = (Byte)subPlantCode;
+                this._cardInfo.subPlantCode = (Byte)(subPlantCode + 1);
                 this.manageAndPropagateEvent(SelravanCommandType.CommandWriteSubPlantCode, ((Int32)1), _cardInfo.subPlantCode, "NEW CARD SUBPLANT CODE  : " + (subPlantCode + 1).ToString("D1"));
             }
             else
@@ -2288,13 +2300,13 @@ namespace LibSelravan
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.subPlantCode = (Byte)floorNumber;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, ((Int32)1), _cardInfo.subPlantCode, "NEW CARD FLOOR NUMBER  : " + (floorNumber + 1).ToString("D1"));
+                this._cardInfo.floorNumber = (Byte)(floorNumber + 1);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, ((Int32)1), _cardInfo.floorNumber, "NEW CARD FLOOR NUMBER  : " + (floorNumber + 1).ToString("D1"));
             }
             else
             {
-                this._cardInfo.subPlantCode = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, ((Int32)0), _cardInfo.subPlantCode, "ERROR IN WRITING FLOOR NUMBER  " + (floorNumber + 1).ToString("D1"));
+                this._cardInfo.floorNumber = 0;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, ((Int32)0), _cardInfo.floorNumber, "ERROR IN WRITING FLOOR NUMBER  " + (floorNumber + 1).ToString("D1"));
             }
         }
 
@@ -2311,13 +2323,13 @@ namespace LibSelravan
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.subPlantCode = (Byte)roomNumber;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, ((Int32)1), _cardInfo.subPlantCode, "NEW CARD ROOM NUMBER  : " + (roomNumber + 1).ToString("D4"));
+                this._cardInfo.roomNumber = (Byte)(roomNumber + 1);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, ((Int32)1), _cardInfo.roomNumber, "NEW CARD ROOM NUMBER  : " + (roomNumber + 1).ToString("D4"));
             }
             else
             {
-                this._cardInfo.subPlantCode = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, ((Int32)0), _cardInfo.subPlantCode, "ERROR IN WRITING ROOM NUMBER  " + (roomNumber + 1).ToString("D4"));
+                this._cardInfo.roomNumber = 0;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, ((Int32)0), _cardInfo.roomNumber, "ERROR IN WRITING ROOM NUMBER  " + (roomNumber + 1).ToString("D4"));
             }
         }
 
@@ -2389,7 +2401,7 @@ namespace LibSelravan
             else
             {
                 this._cardInfo.guestNumber = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteGuestNumber, ((Int32)1), _cardInfo.guestNumber, "ERROR IN WRITING GUEST NUMBER  " + code.ToString("X4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteGuestNumber, ((Int32)0), _cardInfo.guestNumber, "ERROR IN WRITING GUEST NUMBER  " + code.ToString("X4"));
             }
         }
 
@@ -2407,7 +2419,7 @@ namespace LibSelravan
             }
             else
             {
-                this._cardInfo.plantCode = 0;
+                this._cardInfo.masterCommonAreaConfigured = 0;
                 this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterCommonArea, ((Int32)0), _cardInfo.masterCommonAreaConfigured, "ERROR IN WRITING MASTER COMMON AREA   " + (commonAreaNumber + 1).ToString("D1"));
             }
         }
@@ -2487,14 +2499,14 @@ namespace LibSelravan
                 {
                     // With no expiry date, the date bytes are set to 0xFF and the credits go in
                     // the low byte.
-                    Byte[] parameter = new Byte[] { (byte)(0x60 + ((payAreaNumber - 1) * 4)), 0xFF, 0xFF, 0xFF, (byte)credits };
+                    Byte[] parameter = new Byte[] { (byte)(0x60 + ((payAreaNumber - 1) * 4)), (byte)credits, 0xFF, 0xFF, 0xFF };
                     Byte[] cmd = buildCommand(0x13, parameter);
                     Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
                 }
                 else
                 {
                     data = SelravanRawMap.FormatDateTime(expaData);
-                    Byte[] parameter = new Byte[] { (byte)(0x60 + ((payAreaNumber - 1) * 4)), data[3], data[2], data[1], (byte)credits };
+                    Byte[] parameter = new Byte[] { (byte)(0x60 + ((payAreaNumber - 1) * 4)), (byte)credits, data[2], data[1], data[0] };
                     Byte[] cmd = buildCommand(0x13, parameter);
                     Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
                 }
@@ -3349,7 +3361,7 @@ namespace LibSelravan
             {
                 newCommonAreasAbilBitmap = 0;
             }
-            SelravanSerialCommand cmd2 = new SelravanSerialCommand(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, new Object[] { (ushort)newCommonAreasAbilBitmap });
+            SelravanSerialCommand cmd2 = new SelravanSerialCommand(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, new Object[] { newCommonAreasAbilBitmap });
             this.addSingleCommandInQueue(cmd2);
         }
 

@@ -18,6 +18,8 @@ namespace LibSelravan
         public bool killThreads = false;
         private bool isStarted = false;
         private List<TcpClient> tcpClientsForSingleConnections = new List<TcpClient>();
+        // One receiver thread serves one client, so each client keeps its own pending bytes.
+        [ThreadStatic]
         private static byte[] pendingBuffer = null;
         private byte STOPBYTE = 0x04;
 
@@ -132,15 +134,25 @@ namespace LibSelravan
             Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " Event " + messageString.Trim() + " arrived. Propagating on all " + this.tcpClientsForSingleConnections.Count.ToString() + " client sockets ...");
             Console.ForegroundColor = pkPreviousColor;
 
-            for (int i = 0; i < this.tcpClientsForSingleConnections.Count; i++)
+            lock (this.tcpClientsForSingleConnections)
             {
-                if (isSocketConnected(this.tcpClientsForSingleConnections[i]))
+                for (int i = 0; i < this.tcpClientsForSingleConnections.Count; i++)
                 {
-                    pkPreviousColor = Console.ForegroundColor;
-                    Console.ForegroundColor = ConsoleColor.Yellow;
-                    Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " Propagating to " + this.tcpClientsForSingleConnections[i].Client.RemoteEndPoint?.ToString());
-                    Console.ForegroundColor = pkPreviousColor;
-                    this.tcpClientsForSingleConnections[i].GetStream().Write(message, 0, message.Length);
+                    if (isSocketConnected(this.tcpClientsForSingleConnections[i]))
+                    {
+                        pkPreviousColor = Console.ForegroundColor;
+                        Console.ForegroundColor = ConsoleColor.Yellow;
+                        Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " Propagating to " + this.tcpClientsForSingleConnections[i].Client.RemoteEndPoint?.ToString());
+                        Console.ForegroundColor = pkPreviousColor;
+                        try
+                        {
+                            this.tcpClientsForSingleConnections[i].GetStream().Write(message, 0, message.Length);
+                        }
+                        catch (Exception exc)
+                        {
+                            Console.WriteLine(exc.ToString());
+                        }
+                    }
                 }
             }
         }
@@ -159,7 +171,8 @@ namespace LibSelravan
             }
             catch (Exception eBind)
             {
-
+                Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " Unable to listen on port " + SelravanTCPServer.m_SelravanTCPPort + ": " + eBind.Message);
+                return;
             }
             while (!this.killThreads)
             {
@@ -171,7 +184,10 @@ namespace LibSelravan
                         if (tcpClient != null)
                         {
                             {
-                                this.tcpClientsForSingleConnections.Add(tcpClient);
+                                lock (this.tcpClientsForSingleConnections)
+                                {
+                                    this.tcpClientsForSingleConnections.Add(tcpClient);
+                                }
                                 pkPreviousColor = Console.ForegroundColor;
                                 Console.ForegroundColor = ConsoleColor.Yellow;
                                 Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " New TCP connection from " + tcpClient.Client.RemoteEndPoint?.ToString() + " accepted - " + this.tcpClientsForSingleConnections.Count.ToString() + " active");
@@ -237,7 +253,7 @@ namespace LibSelravan
                                 if (msgComplete != null)
                                 {
                                     String binString = asciiEncoder.GetString(msgComplete, 0, msgComplete.Length);
-                                    String bufferTag = binString.Substring(1, 3);
+                                    String bufferTag = (binString.Length >= 4) ? binString.Substring(1, 3) : "";
 
                                     Console.ForegroundColor = ConsoleColor.Yellow;
                                     Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " [" + remoteEndPoint + "] Extracted message of (" + msgComplete.Length.ToString() + ") bytes:" + binString);
@@ -275,7 +291,11 @@ namespace LibSelravan
 
                     System.Threading.Thread.Sleep(50);
                 }
-                this.tcpClientsForSingleConnections.Remove(tcpClient);
+                lock (this.tcpClientsForSingleConnections)
+                {
+                    this.tcpClientsForSingleConnections.Remove(tcpClient);
+                }
+                tcpClient.Close();
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " TCP Connection Removed - " + this.tcpClientsForSingleConnections.Count.ToString() + " active");
             }

@@ -43,7 +43,7 @@ namespace LibSelravan
 
             this.websocketServer = new WebSocketServer("ws://0.0.0.0:" + this.wsPort.ToString());
 
-            this.websocketServer.SupportedSubProtocols = new[] { "binary", "baser64" };
+            this.websocketServer.SupportedSubProtocols = new[] { "binary", "base64" };
 
             var previousColor = Console.ForegroundColor;
             Console.ForegroundColor = ConsoleColor.Blue;
@@ -55,7 +55,10 @@ namespace LibSelravan
             {
                 webSocket.OnOpen = () =>
                 {
-                    this.websocketsForSingleConnections.Add(webSocket);
+                    lock (this.websocketsForSingleConnections)
+                    {
+                        this.websocketsForSingleConnections.Add(webSocket);
+                    }
                     previousColor = Console.ForegroundColor;
                     Console.ForegroundColor = ConsoleColor.Blue;
                     Console.WriteLine("[" + DateTime.Now.ToString() + "] - [LibSelravan] [SelravanWebSocketServer] New connection from " + webSocket.ConnectionInfo.ClientIpAddress + ":" + webSocket.ConnectionInfo.ClientPort + " (" + this.websocketsForSingleConnections.Count + " active)");
@@ -63,7 +66,10 @@ namespace LibSelravan
                 };
                 webSocket.OnClose = () =>
                 {
-                    this.websocketsForSingleConnections.Remove(webSocket);
+                    lock (this.websocketsForSingleConnections)
+                    {
+                        this.websocketsForSingleConnections.Remove(webSocket);
+                    }
                     previousColor = Console.ForegroundColor;
                     Console.ForegroundColor = ConsoleColor.Blue;
                     Console.WriteLine("[" + DateTime.Now.ToString() + "] - [LibSelravan] [SelravanWebSocketServer] closes connection with " + webSocket.ConnectionInfo.ClientIpAddress + ":" + webSocket.ConnectionInfo.ClientPort + " (" + this.websocketsForSingleConnections.Count + " active)");
@@ -131,14 +137,17 @@ namespace LibSelravan
         {
             UTF8Encoding utf8 = new UTF8Encoding();
 
-            for (int i = 0; i < this.websocketsForSingleConnections.Count; i++)
+            lock (this.websocketsForSingleConnections)
             {
-                IWebSocketConnection webSocket = this.websocketsForSingleConnections[i];
-                webSocket.Send(message);
-                var pkPreviousColor = Console.ForegroundColor;
-                Console.ForegroundColor = ConsoleColor.Blue;
-                Console.WriteLine("[" + DateTime.Now.ToString() + "] - [LibSelravan] [SelravanWebSocketServer] Propagating Serial Event to " + webSocket.ConnectionInfo.ClientIpAddress + ":" + webSocket.ConnectionInfo.ClientPort.ToString());
-                Console.ForegroundColor = ConsoleColor.White;
+                for (int i = 0; i < this.websocketsForSingleConnections.Count; i++)
+                {
+                    IWebSocketConnection webSocket = this.websocketsForSingleConnections[i];
+                    webSocket.Send(message);
+                    var pkPreviousColor = Console.ForegroundColor;
+                    Console.ForegroundColor = ConsoleColor.Blue;
+                    Console.WriteLine("[" + DateTime.Now.ToString() + "] - [LibSelravan] [SelravanWebSocketServer] Propagating Serial Event to " + webSocket.ConnectionInfo.ClientIpAddress + ":" + webSocket.ConnectionInfo.ClientPort.ToString());
+                    Console.ForegroundColor = pkPreviousColor;
+                }
             }
         }
 

@@ -351,11 +351,10 @@ namespace SelravanManager
                 }
 
                 //Send thread invocation over to UI thread so accessing to UI elements
-                if(globalMainForm != null)
+                if(globalMainForm != null && globalMainForm.IsHandleCreated)
                 {
                     // BeginInvoke throws until the form's window handle exists, so these calls
-                    // rely on globalMainForm being assigned only just before Application.Run
-                    // creates the window.
+                    // wait until Application.Run has created the window.
                     globalMainForm.BeginInvoke(globalMainForm.delegateUpdateStatusesInstance, bTCPServerStatus, bWebSocketServerStatus, bHttpServerStatus, tcpActiveConnections, wsActiveConnections, httpActiveConnections);
                     globalMainForm.BeginInvoke(globalMainForm.delegateUpdateSerialPortStatusInstance, bSerialManagerStatus);
                     globalMainForm.BeginInvoke(globalMainForm.delegateUpdateNotifyIconInstance);
@@ -431,7 +430,7 @@ namespace SelravanManager
                             case "parity":
                                 // Only the first character of the value is checked and stored, so
                                 // a value such as "None" is kept as 'N'.
-                                if (parts[1][0] == 'N' || parts[1][0] == 'E' || parts[1][0] == '0')
+                                if (parts[1][0] == 'N' || parts[1][0] == 'E' || parts[1][0] == 'O')
                                     optionParity = parts[1][0];
                                 break;
 

@@ -30,18 +30,21 @@ namespace Selravan.Tests
             DominaPlusRecord record = new DominaPlusRecord();
             record.addField("8000");
             record.addField("12 31-12-2026");
-            DominaPlusMessage message = new DominaPlusMessage(new DominaPlusCommand("htl"), new List<DominaPlusParameter> { new DominaPlusParameter("ECR"), new DominaPlusParameter("00") }, new List<DominaPlusRecord> { record });
+            DominaPlusRecord secondRecord = new DominaPlusRecord();
+            secondRecord.addField("2");
+            secondRecord.addField("3");
+            DominaPlusMessage message = new DominaPlusMessage(new DominaPlusCommand("htl"), new List<DominaPlusParameter> { new DominaPlusParameter("ECR"), new DominaPlusParameter("00") }, new List<DominaPlusRecord> { record, secondRecord });
 
             byte[] bytes = message.toByteArray();
 
-            Assert.Equal("\u0002htl\u001dECR\u001d00\u001e8000\u001d12 31-12-2026\u0003", Encoding.ASCII.GetString(bytes, 0, bytes.Length - 3));
+            Assert.Equal("\u0002htl\u001dECR\u001d00\u001e8000\u001d12 31-12-2026\u001e2\u001d3\u0003", Encoding.ASCII.GetString(bytes, 0, bytes.Length - 3));
             int xor = bytes.Take(bytes.Length - 3).Aggregate(0, (a, b) => a ^ b);
             Assert.Equal((0xFF - xor).ToString("X2"), Encoding.ASCII.GetString(bytes, bytes.Length - 3, 2));
             Assert.Equal(0x04, bytes[bytes.Length - 1]);
 
             DominaPlusMessage back = SelravanAVEParser.extractDominaPlusMessageFromRawBytes(bytes);
             Assert.Equal(new[] { "ECR", "00" }, back.getParameters().Select(p => Encoding.ASCII.GetString(p.toByteArray())));
-            Assert.Equal(new[] { "8000", "12 31-12-2026" }, back.getRecords().Single().getFieldList().Select(f => Encoding.ASCII.GetString(f)));
+            Assert.Equal(new[] { "8000|12 31-12-2026", "2|3" }, back.getRecords().Select(r => string.Join("|", r.getFieldList().Select(f => Encoding.ASCII.GetString(f)))));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -198,6 +199,35 @@ namespace Selravan.Tests
         }
 
         [Fact]
+        public void TwoClientsSendingAtOnceAreEachAnswered()
+        {
+            using (DominaPlusClient first = new DominaPlusClient(servers))
+            using (DominaPlusClient second = new DominaPlusClient(servers))
+            {
+                byte[] lockFrame = DominaPlusClient.frame("HTL", lockRequest);
+                first.send(lockFrame.Take(5).ToArray());
+                Thread.Sleep(300);
+                second.send(DominaPlusClient.frame("HTL", new[] { "UK", "00" }));
+                Assert.Equal("UK BAD", second.next());
+
+                first.send(lockFrame.Skip(5).ToArray());
+                Assert.Equal("LK OK", second.next());
+            }
+        }
+
+        [Fact]
+        public void TcpServerOnAPortInUseLeavesTheProcessorIdle()
+        {
+            SelravanTCPServer second = new SelravanTCPServer(Servers.TCP_PORT, servers.card.manager);
+            TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+            second.start();
+            Thread.Sleep(2000);
+            Assert.False(second.getStatus());
+            Assert.InRange((Process.GetCurrentProcess().TotalProcessorTime - before).TotalMilliseconds, 0, 1000);
+            second.stop();
+        }
+
+        [Fact]
         public void ClientThatResetsWithRepliesUnreadLeavesTheServerServing()
         {
             using (TcpClient leaving = new TcpClient())
@@ -271,6 +301,14 @@ namespace Selravan.Tests
                 servers.card.encoder.cardPresent = false;
                 servers.card.waitFor(e => e.type == SelravanCommandType.EventCardRemoved);
                 Assert.Equal("{\"readplantcode\":\"card_not_present\"}", web.DownloadString(root + "readplantcode"));
+
+                servers.httpServer.stop();
+                Thread.Sleep(1500);
+                Assert.False(servers.httpServer.getStatus());
+                servers.httpServer.setHTTPPort(Servers.HTTP_PORT + 1);
+                servers.httpServer.start();
+                Servers.waitUntil(() => servers.httpServer.getStatus());
+                Assert.Equal("{\"nothing\":\"unknown_request\"}", web.DownloadString("http://127.0.0.1:" + (Servers.HTTP_PORT + 1) + "/nothing"));
             }
         }
     }

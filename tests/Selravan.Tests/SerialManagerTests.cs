@@ -18,10 +18,13 @@ namespace Selravan.Tests
             {
                 r.waitFor(e => e.type == SelravanCommandType.EventCardRemoved);
                 Assert.False(r.manager.isCardPresent());
+                // A field read asked for as the card is seen runs before the first whole-card read.
+                r.manager.addEventHandler((type, result, data, message) => { if (type == SelravanCommandType.EventCardPresent) r.manager.readCardPlantCode(); });
 
                 r.encoder.cardPresent = true;
 
                 r.waitFor(e => e.type == SelravanCommandType.EventCardPresent);
+                r.waitFor(e => e.result == 1 && e.message == "CARD PLANT CODE   : 2A51");
                 SelravanCardData card = (SelravanCardData)r.waitFor(e => e.type == SelravanCommandType.CommandReadWholeCard && e.result == 1).data;
                 Assert.True(r.manager.isCardPresent());
                 Assert.Equal(0x0012ABCD, card.cardSerialNumber);
@@ -92,14 +95,73 @@ namespace Selravan.Tests
                 r.encoder.card[19] = 8;
                 r.manager.incrementCardType();
                 r.assertWord(4, 0x01000008);
+                r.waitFor(e => e.type == SelravanCommandType.CommandWriteCardType && e.result == 1 && e.message == "NEW CARD TYPE  : 1");
 
                 // Common areas: low 32 bits in word 18, high 32 bits in word 19.
+                r.encoder.card[0x4A] = 0x01;
                 r.manager.changeCommonAreasAbilBitmap();
-                r.assertWord(18, 0x00000006);
+                r.assertWord(18, 0x00010006);
                 r.manager.writeReadCommonAreasAbilBitmap(0x0000000300000005UL);
                 r.assertWord(19, 0x00000003);
                 r.assertWord(18, 0x00000005);
                 r.waitFor(e => e.type == SelravanCommandType.CommandWriteCommonAreasAbilBitmap && e.result == 1 && (ulong)e.data == 0x0000000300000005UL);
+
+                // Pay area: credits in the lowest byte, then day, month and year.
+                r.manager.writePayAreaData(2, true, new DateTime(2027, 1, 31), 4);
+                r.assertWord(25, 0x27013104);
+
+                // The card leaves the reader between the two bytes of a guest-number write.
+                r.encoder.frameLog = frame => { if (frame.StartsWith("02|1B|03|11")) r.encoder.cardPresent = false; };
+                r.clear();
+                r.manager.writeGuestNumber(9);
+                Assert.Equal(0, r.waitFor(e => e.type == SelravanCommandType.CommandWriteGuestNumber).result);
+            }
+        }
+
+        [Fact]
+        public void CardWrittenWordByWordIsVerifiedByAReRead()
+        {
+            using (CardOnReader r = new CardOnReader())
+            {
+                SelravanCardData info = r.manager.getCardInfo();
+                info.guestNumber = 8;
+
+                Assert.True(r.manager.internalCommandWriteCard(info));
+                Assert.Equal(0x00000008u, r.encoder.getWord(4));
+            }
+        }
+
+        [Fact]
+        public void CardTakenOffDuringADirectWriteLetsPollingResume()
+        {
+            using (CardOnReader r = new CardOnReader())
+            {
+                SelravanCardData info = r.manager.getCardInfo();
+                info.guestNumber = 8;
+                // The card leaves the reader once it has been read, before any word is written.
+                r.encoder.frameLog = frame => { if (frame.StartsWith("02|14")) r.encoder.cardPresent = false; };
+                r.clear();
+
+                Assert.False(r.manager.internalCommandNewWriteCard(info));
+                r.waitFor(e => e.type == SelravanCommandType.EventCardRemoved);
+            }
+        }
+
+        [Fact]
+        public void WholeCardReadRetriedAfterARefusalKeepsItsLastBytes()
+        {
+            using (CardOnReader r = new CardOnReader())
+            {
+                r.encoder.card[135] = 0x5A;
+                r.manager.pauseOrResumeThread();
+                Servers.waitUntil(() => r.manager.pollstopped);
+                // The first attempt is refused; its reply stays in front of the retry's four frames.
+                r.encoder.cardPresent = false;
+                r.encoder.frameLog = frame => { if (frame.StartsWith("02|14")) r.encoder.cardPresent = true; };
+
+                SelravanRawMap map = r.manager.newreadWholeCard();
+                Assert.Equal(0x0012ABCDu, map.words[32]);
+                Assert.Equal(0x5A000000u, map.words[33]);
             }
         }
 
