@@ -564,9 +564,8 @@ namespace LibSelravan
 			// ETX, so its length is the message minus the nine framing and command bytes.
 			byte[] ret=new byte[dominaplusMessage.Length - STX.Length - receivedAVEBusAsciiMesssageString.Length
 				- GS.Length - ETX.Length - CRC.Length - EOT.Length];
-			// The start offset is STX, three command characters and GS; STX.Length stands for the
-			// GS length here, and both are one.
-			Array.Copy(dominaplusMessage, STX.Length+receivedAVEBusAsciiMesssageString.Length+STX.Length, 
+			// The start offset is STX, three command characters and GS.
+			Array.Copy(dominaplusMessage, STX.Length+receivedAVEBusAsciiMesssageString.Length+GS.Length, 
 				ret, 0, dominaplusMessage.Length - STX.Length - 3 - GS.Length - ETX.Length - CRC.Length - EOT.Length);
 			
 			return ret;

@@ -247,7 +247,7 @@ namespace LibSelravan
                         Console.WriteLine("[" + DateTime.Now.ToString() + "] " + "READ  COMMOND AREA BITMAP");
                         if (selravanSerialManager.isCardPresent())
                         {
-                            selravanSerialManager.readReadCommonAreasAbilBitmap();
+                            selravanSerialManager.readCommonAreasAbilBitmap();
                         }
                         else
                         {
@@ -494,7 +494,7 @@ namespace LibSelravan
                             c.words[31]      = Convert.ToUInt32("240731ff", 16);    //x1f
                             // Writes every word of the map to the card, replacing whatever the
                             // card held before.
-                            selravanSerialManager.writeWholeCardRowMap(c);
+                            selravanSerialManager.writeWholeCardRawMap(c);
                         }
                         else
                         {

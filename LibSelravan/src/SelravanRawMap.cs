@@ -138,14 +138,14 @@ namespace LibSelravan
         /// </summary>
         public static byte[] FormatDateTime(DateTime date)
         {
-            byte[] DateTime3 = new byte[5];
+            byte[] bcdBytes = new byte[5];
             // Years outside 2000..2099 don't fit two BCD digits and give an unusable byte.
-            DateTime3[0] = toBCD((byte)(date.Year - 2000));
-            DateTime3[1] = toBCD((byte)date.Month);
-            DateTime3[2] = toBCD((byte)date.Day);
-            DateTime3[3] = toBCD((byte)date.Hour);
-            DateTime3[4] = toBCD((byte)date.Minute);
-            return DateTime3;
+            bcdBytes[0] = toBCD((byte)(date.Year - 2000));
+            bcdBytes[1] = toBCD((byte)date.Month);
+            bcdBytes[2] = toBCD((byte)date.Day);
+            bcdBytes[3] = toBCD((byte)date.Hour);
+            bcdBytes[4] = toBCD((byte)date.Minute);
+            return bcdBytes;
         }
 
         /// <summary>
@@ -155,11 +155,11 @@ namespace LibSelravan
         public static UInt32 FormatDateTimeToUint(DateTime date)
         {
             // The array has a fifth byte, but ToUInt32 reads only the first four.
-            byte[] DateTime3 = new byte[5] { 0, 0, 0, toBCD((byte)(date.Year - 2000)), 0 };
-            DateTime3[2] = toBCD((byte)date.Month);
-            DateTime3[1] = toBCD((byte)date.Day);
-            DateTime3[0] = toBCD((byte)date.Hour);
-            return BitConverter.ToUInt32(DateTime3, 0);
+            byte[] bcdBytes = new byte[5] { 0, 0, 0, toBCD((byte)(date.Year - 2000)), 0 };
+            bcdBytes[2] = toBCD((byte)date.Month);
+            bcdBytes[1] = toBCD((byte)date.Day);
+            bcdBytes[0] = toBCD((byte)date.Hour);
+            return BitConverter.ToUInt32(bcdBytes, 0);
         }
 
         /// <summary>

@@ -227,7 +227,7 @@ namespace LibSelravan
             {
                 if (dataResult != null)
                 {
-                    string residencesStr = "";
+                    string commonAreasStr = "";
                     string areasStr = "";
                     string subPlantsStr = "";
                     string floorsStr = "";
@@ -242,7 +242,7 @@ namespace LibSelravan
                     {
                         if (cardProps.commonAreasAbilBitmap == 0)
                         {
-                            residencesStr = "NONE"; // Actually this string contains the enabled common areas
+                            commonAreasStr = "NONE";
                         }
                         else
                         {
@@ -253,7 +253,7 @@ namespace LibSelravan
                             {
                                 if (((cardProps.commonAreasAbilBitmap >> i) & (UInt64)0x01) == (UInt64)0x01)
                                 {
-                                    residencesStr += (i + 1).ToString()+ "  ";
+                                    commonAreasStr += (i + 1).ToString()+ "  ";
                                 }
                             }
                         }
@@ -341,7 +341,7 @@ namespace LibSelravan
                         (cardProps.cardType == (Int32)SelravanSerialManager.cardType.SECURITY) || 
                         (cardProps.cardType == (Int32)SelravanSerialManager.cardType.MAINTENNACE))
                     {
-                        Console.WriteLine("[" + System.DateTime.Now.ToString() + "]         COMMON AREAS ENABLED   : " + residencesStr);
+                        Console.WriteLine("[" + System.DateTime.Now.ToString() + "]         COMMON AREAS ENABLED   : " + commonAreasStr);
                         if ((cardProps.cardType == (Int32)SelravanSerialManager.cardType.CHAMBERMAID) || (cardProps.cardType == (Int32)SelravanSerialManager.cardType.SECURITY) || (cardProps.cardType == (Int32)SelravanSerialManager.cardType.MAINTENNACE))
                         {
                             Console.WriteLine("[" + System.DateTime.Now.ToString() + "]         SERVICE AREAS ENABLED  : " + areasStr);
@@ -850,7 +850,7 @@ namespace LibSelravan
                                         case SelravanCommandType.CommandReadPlantCode: this.internalCommandReadPlantCode(); break;
                                         case SelravanCommandType.CommandReadSubPlantCode: this.internalCommandReadSubPlantCode(); break;
                                         case SelravanCommandType.CommandReadFloorNumber: this.internalCommandReadFloorNumber(); break;
-                                        case SelravanCommandType.CommandReadUniqueRoomCode: this.internalCommandUniqueRoomCode(); break;
+                                        case SelravanCommandType.CommandReadUniqueRoomCode: this.internalCommandReadUniqueRoomCode(); break;
                                         case SelravanCommandType.CommandReadGuestNumber: this.internalCommandReadGuestNumber(); break;
                                         case SelravanCommandType.CommandReadCardType: this.internalCommandReadCardType(); break;
                                         case SelravanCommandType.CommandReadDSN: this.internalCommandReadDSN(); break;
@@ -1288,7 +1288,7 @@ namespace LibSelravan
             }
         }
 
-        private void internalCommandUniqueRoomCode()
+        private void internalCommandReadUniqueRoomCode()
         {
             bool nak;
             Byte[] parameter = new Byte[]{};
@@ -1564,7 +1564,7 @@ namespace LibSelravan
             // Words 18 (0x48) and 19 (0x4C) hold the low and high 32 bits of the common-area
             // bitmap. Both reads must succeed, or the cached bitmap is set to 0.
             parameter[0] = 0x48;
-            string residenceString = "";
+            string commonAreasString = "";
             Byte[] cmd = buildCommand(0x11, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
@@ -1580,7 +1580,7 @@ namespace LibSelravan
                     _cardInfo.commonAreasAbilBitmap = (tmpHigh << 32) + _cardInfo.commonAreasAbilBitmap;
                     if (_cardInfo.commonAreasAbilBitmap == 0)
                     {
-                        residenceString = "NONE"; // Actually this string contains the enabled common areas
+                        commonAreasString = "NONE";
                     }
                     else
                     {
@@ -1589,11 +1589,11 @@ namespace LibSelravan
                         {
                             if (((_cardInfo.commonAreasAbilBitmap >> i) & (UInt64)0x01) == (UInt64)0x01)
                             {
-                                residenceString += (i + 1).ToString()+ "  ";
+                                commonAreasString += (i + 1).ToString()+ "  ";
                             }
                         }
                     }
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, ((Int32)1), _cardInfo, "NEW SERVICE CARD COMMON AREAS ENABLED : " + residenceString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, ((Int32)1), _cardInfo, "NEW SERVICE CARD COMMON AREAS ENABLED : " + commonAreasString);
                 }
                 else
                 {
@@ -2219,10 +2219,10 @@ namespace LibSelravan
         /// </summary>
         public bool internalCommandWriteWord(Int32 number, UInt32 val)
         {
-            System.Byte[] time = System.BitConverter.GetBytes(val);
+            System.Byte[] word_Byte = System.BitConverter.GetBytes(val);
             // Convert.ToByte throws for word numbers above 63, because the address would be more
             // than 255.
-            System.Byte[] parameter = new System.Byte[] { System.Convert.ToByte(number * 4), time[0], time[1], time[2], time[3] };
+            System.Byte[] parameter = new System.Byte[] { System.Convert.ToByte(number * 4), word_Byte[0], word_Byte[1], word_Byte[2], word_Byte[3] };
             bool nak = false;
             System.Byte[] cmd = this.buildCommand((System.Byte)0x13, parameter);
             //nel try viene inviato il comando alla scheda e si attende una risposta se non si riceve una risposta valida viene lanciato
@@ -2265,14 +2265,14 @@ namespace LibSelravan
         private void internalCommandWriteSubPlantCode(Byte subPlantCode, ushort actUniqueRoomNumber)
         {
             bool nak;
-            Byte[] supPlantCode_Byte = BitConverter.GetBytes(actUniqueRoomNumber);
+            Byte[] uniqueRoomCode_Byte = BitConverter.GetBytes(actUniqueRoomNumber);
             // Writes the two bytes of the room-code half of word 3 one at a time, low byte (0x0E)
             // first. Only the nak from the second write is checked.
-            Byte[] parameter = new Byte[] { 0x0E, supPlantCode_Byte[0] };
+            Byte[] parameter = new Byte[] { 0x0E, uniqueRoomCode_Byte[0] };
             Byte[] cmd = buildCommand(0x03, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             parameter[0] = 0x0F;
-            parameter[1] = supPlantCode_Byte[1];
+            parameter[1] = uniqueRoomCode_Byte[1];
             cmd = buildCommand(0x03, parameter);
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
@@ -2290,12 +2290,12 @@ namespace LibSelravan
         private void internalCommandWriteFloorNumber(Byte floorNumber, ushort actUniqueRoomNumber)
         {
             bool nak;
-            Byte[] supPlantCode_Byte = BitConverter.GetBytes(actUniqueRoomNumber);
-            Byte[] parameter = new Byte[] { 0x0E, supPlantCode_Byte[0] };
+            Byte[] uniqueRoomCode_Byte = BitConverter.GetBytes(actUniqueRoomNumber);
+            Byte[] parameter = new Byte[] { 0x0E, uniqueRoomCode_Byte[0] };
             Byte[] cmd = buildCommand(0x03, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             parameter[0] = 0x0F;
-            parameter[1] = supPlantCode_Byte[1];
+            parameter[1] = uniqueRoomCode_Byte[1];
             cmd = buildCommand(0x03, parameter);
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
@@ -2313,12 +2313,12 @@ namespace LibSelravan
         private void internalCommandWriteRoomNumber(Byte roomNumber, ushort actUniqueRoomNumber)
         {
             bool nak;
-            Byte[] supPlantCode_Byte = BitConverter.GetBytes(actUniqueRoomNumber);
-            Byte[] parameter = new Byte[] { 0x0E, supPlantCode_Byte[0] };
+            Byte[] uniqueRoomCode_Byte = BitConverter.GetBytes(actUniqueRoomNumber);
+            Byte[] parameter = new Byte[] { 0x0E, uniqueRoomCode_Byte[0] };
             Byte[] cmd = buildCommand(0x03, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             parameter[0] = 0x0F;
-            parameter[1] = supPlantCode_Byte[1];
+            parameter[1] = uniqueRoomCode_Byte[1];
             cmd = buildCommand(0x03, parameter);
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
@@ -2336,12 +2336,12 @@ namespace LibSelravan
         private void internalCommandWriteUniqueRoomCode(ushort roomCode)
         {
             bool nak;
-            Byte[] supPlantCode_Byte = BitConverter.GetBytes(roomCode);
-            Byte[] parameter = new Byte[] { 0x0E, supPlantCode_Byte[0] };
+            Byte[] uniqueRoomCode_Byte = BitConverter.GetBytes(roomCode);
+            Byte[] parameter = new Byte[] { 0x0E, uniqueRoomCode_Byte[0] };
             Byte[] cmd = buildCommand(0x03, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             parameter[0] = 0x0F;
-            parameter[1] = supPlantCode_Byte[1];
+            parameter[1] = uniqueRoomCode_Byte[1];
             cmd = buildCommand(0x03, parameter);
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
@@ -2718,15 +2718,15 @@ namespace LibSelravan
             uint lowWord = (uint)(serviceCommonAreasAbilBitmap & 0xffffffff);
             uint highWord = (uint)(serviceCommonAreasAbilBitmap >> 32);
             bool nak;
-            string serviceResidenceabilitationString = "";
-            Byte[] serviceResidenceabilitationValueLow_Byte = System.BitConverter.GetBytes(lowWord);
-            Byte[] parameter = new Byte[] { 0x48, serviceResidenceabilitationValueLow_Byte[0], serviceResidenceabilitationValueLow_Byte[1], serviceResidenceabilitationValueLow_Byte[2], serviceResidenceabilitationValueLow_Byte[3] };
+            string serviceCommonAreasAbilitationString = "";
+            Byte[] serviceCommonAreasAbilitationValueLow_Byte = System.BitConverter.GetBytes(lowWord);
+            Byte[] parameter = new Byte[] { 0x48, serviceCommonAreasAbilitationValueLow_Byte[0], serviceCommonAreasAbilitationValueLow_Byte[1], serviceCommonAreasAbilitationValueLow_Byte[2], serviceCommonAreasAbilitationValueLow_Byte[3] };
             Byte[] cmd = buildCommand(0x13, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                Byte[] serviceResidenceabilitationValueHigh_Byte = System.BitConverter.GetBytes(highWord);
-                Byte[] parameter2 = new Byte[] { 0x4C, serviceResidenceabilitationValueHigh_Byte[0], serviceResidenceabilitationValueHigh_Byte[1], serviceResidenceabilitationValueHigh_Byte[2], serviceResidenceabilitationValueHigh_Byte[3] };
+                Byte[] serviceCommonAreasAbilitationValueHigh_Byte = System.BitConverter.GetBytes(highWord);
+                Byte[] parameter2 = new Byte[] { 0x4C, serviceCommonAreasAbilitationValueHigh_Byte[0], serviceCommonAreasAbilitationValueHigh_Byte[1], serviceCommonAreasAbilitationValueHigh_Byte[2], serviceCommonAreasAbilitationValueHigh_Byte[3] };
                 Byte[] cmd2 = buildCommand(0x13, parameter2);
                 Byte[] rispo2 = sendCommandAndWaitResponse(cmd2, out nak);
                 if (nak == false)
@@ -2734,7 +2734,7 @@ namespace LibSelravan
                     this._cardInfo.commonAreasAbilBitmap = serviceCommonAreasAbilBitmap;
                     if (this._cardInfo.commonAreasAbilBitmap == 0)
                     {
-                        serviceResidenceabilitationString = "NONE"; // Actually this string contains the enabled common areas
+                        serviceCommonAreasAbilitationString = "NONE";
                     }
                     else
                     {
@@ -2743,11 +2743,11 @@ namespace LibSelravan
                         {
                             if (((this._cardInfo.commonAreasAbilBitmap >> i) & (UInt64)0x01) == (UInt64)0x01)
                             {
-                                serviceResidenceabilitationString += (i + 1).ToString()+ "  ";
+                                serviceCommonAreasAbilitationString += (i + 1).ToString()+ "  ";
                             }
                         }
                     }
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, ((Int32)1), _cardInfo.commonAreasAbilBitmap, "NEW SERVICE CARD COMMON AREAS ENABLED : " + serviceResidenceabilitationString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, ((Int32)1), _cardInfo.commonAreasAbilBitmap, "NEW SERVICE CARD COMMON AREAS ENABLED : " + serviceCommonAreasAbilitationString);
                 }
                 else
                 {
@@ -2860,7 +2860,7 @@ namespace LibSelravan
             this.addSingleCommandInQueue(mycmd);
         }
 
-        public void readReadCommonAreasAbilBitmap()
+        public void readCommonAreasAbilBitmap()
         {
             SelravanSerialCommand mycmd = new SelravanSerialCommand(SelravanCommandType.CommandReadCommonAreasAbilBitmap,new Object[1]);
             this.addSingleCommandInQueue(mycmd);
@@ -2953,7 +2953,7 @@ namespace LibSelravan
             this.addSingleCommandInQueue(mycmd);
         }
 
-        public void writeReadCommonAreasAbilBitmap(ulong newCommonAreasAbilBitmap)
+        public void writeCommonAreasAbilBitmap(ulong newCommonAreasAbilBitmap)
         {
             SelravanSerialCommand mycmd = new SelravanSerialCommand(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, new Object[] { newCommonAreasAbilBitmap });
             this.addSingleCommandInQueue(mycmd);
@@ -3729,17 +3729,17 @@ namespace LibSelravan
             }
             localMap.setBytesInside32BitWord(tmpWord, 31);
 
-            return writeWholeCardRowMap(localMap);
+            return writeWholeCardRawMap(localMap);
         }
 
         /// <summary>
         /// Only queues the write and always returns true. The actual result arrives later as a
         /// CommandWriteWholeCard event.
         /// </summary>
-        public Boolean writeWholeCardRowMap(SelravanRawMap rowMap)
+        public Boolean writeWholeCardRawMap(SelravanRawMap rawMap)
         {
             this.bEventHandlerSuspended = true;
-            SelravanSerialCommand cmd2 = new SelravanSerialCommand(SelravanCommandType.CommandWriteWholeCard, new Object[]{rowMap.words});
+            SelravanSerialCommand cmd2 = new SelravanSerialCommand(SelravanCommandType.CommandWriteWholeCard, new Object[]{rawMap.words});
             this.addSingleCommandInQueue(cmd2);
             this.bEventHandlerSuspended = false;
             return true;

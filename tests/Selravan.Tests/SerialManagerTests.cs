@@ -101,7 +101,7 @@ namespace Selravan.Tests
                 r.encoder.card[0x4A] = 0x01;
                 r.manager.changeCommonAreasAbilBitmap();
                 r.assertWord(18, 0x00010006);
-                r.manager.writeReadCommonAreasAbilBitmap(0x0000000300000005UL);
+                r.manager.writeCommonAreasAbilBitmap(0x0000000300000005UL);
                 r.assertWord(19, 0x00000003);
                 r.assertWord(18, 0x00000005);
                 r.waitFor(e => e.type == SelravanCommandType.CommandWriteCommonAreasAbilBitmap && e.result == 1 && (ulong)e.data == 0x0000000300000005UL);
@@ -189,7 +189,7 @@ namespace Selravan.Tests
                 {
                     map.words[i] = 0x11110000u + (uint)i;
                 }
-                r.manager.writeWholeCardRowMap(map);
+                r.manager.writeWholeCardRawMap(map);
                 r.waitFor(e => e.type == SelravanCommandType.CommandWriteWholeCard && e.result == 1);
                 Assert.Equal(new uint[] { 0, 0, 0 }, Enumerable.Range(0, 3).Select(r.encoder.getWord));
                 Assert.Equal(map.words.Skip(3).Take(29), Enumerable.Range(3, 29).Select(r.encoder.getWord));
