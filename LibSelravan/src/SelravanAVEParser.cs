@@ -313,7 +313,7 @@ namespace LibSelravan
 					// otherwise omit the DOMINA-Plus reply).
 
 					// Exctract received AVEBusAscii message from the DOMINA-Plus message and convert it to binary AVEBus
-					byte[] toConvert=exctractAVEBusAsciiFromDominaplusMessage(dominaplusMessage);
+					byte[] toConvert=extractAVEBusAsciiFromDominaplusMessage(dominaplusMessage);
 					byte[] received=convertAVEBusAsciiToAVEBusBinary(toConvert);
 
 					// Prepare the AVEBus binary reply and convert it to its ASCII hexadecimal representation
@@ -527,18 +527,18 @@ namespace LibSelravan
 
 			// Characters 1 to 3 follow STX and hold the command; they are only measured here,
 			// since the echo always writes "abm".
-			string receivedAVEBusAsciiMesssageString=receivedMessage.Substring(1, 3);	// Extract 'abm' as string
+			string receivedAVEBusAsciiMessageString=receivedMessage.Substring(1, 3);	// Extract 'abm' as string
 			// The echo is two bytes longer than the input because GS, '1' are inserted after the
 			// command while the rest of the body is copied across.
 			byte[] ret=new byte[dominaplusMessage.Length + 2];
 			ret[0]=STX[0];																// STX ($02)
 			Array.Copy(ascii.GetBytes("abm"), 0, ret, 1,ascii.GetBytes("abm").Length);	// 'abm' (1-3 substituted with '[')
-			ret[STX.Length+receivedAVEBusAsciiMesssageString.Length]=GS[0];				// [
-			ret[STX.Length+receivedAVEBusAsciiMesssageString.Length+1]=(byte)'1';		// 1
+			ret[STX.Length+receivedAVEBusAsciiMessageString.Length]=GS[0];				// [
+			ret[STX.Length+receivedAVEBusAsciiMessageString.Length+1]=(byte)'1';		// 1
 			// Copies from the received GS up to the byte before the CRC, so the received GS and
 			// ETX move to follow the inserted '1'; the received CRC and EOT are dropped and
 			// rebuilt below.
-			Array.Copy(dominaplusMessage, STX.Length+receivedAVEBusAsciiMesssageString.Length, ret, STX.Length+3+2, 	// Copy rest of the message without ABM
+			Array.Copy(dominaplusMessage, STX.Length+receivedAVEBusAsciiMessageString.Length, ret, STX.Length+3+2, 	// Copy rest of the message without ABM
 				dominaplusMessage.Length-STX.Length-3-CRC.Length-EOT.Length);			// /GS (3-5 substituted with 1[)
 			// The CRC covers everything before the CRC itself, ETX included.
 			byte[] crc=buildCRCDominaPlus(ret, ret.Length-CRC.Length-1);				// Calculate CRC
@@ -554,18 +554,18 @@ namespace LibSelravan
 		/// </summary>
 		/// <param name="dominaplusMessage">DOMINA-Plus message containing an AVEBusAscii message received from the konnex gateway.</param>
 		/// <returns>AVEBusAscii message contained in the DOMINA-Plus message.</returns>
-		public static byte[] exctractAVEBusAsciiFromDominaplusMessage(byte[] dominaplusMessage)
+		public static byte[] extractAVEBusAsciiFromDominaplusMessage(byte[] dominaplusMessage)
 		{
 			ASCIIEncoding ascii=new ASCIIEncoding();
 			string receivedMessage=ascii.GetString(dominaplusMessage, 0, dominaplusMessage.Length);
 
-			string receivedAVEBusAsciiMesssageString=receivedMessage.Substring(1, 3);	// Extract 'abm' as string
+			string receivedAVEBusAsciiMessageString=receivedMessage.Substring(1, 3);	// Extract 'abm' as string
 			// The payload is what lies between the GS after the three-character command and the
 			// ETX, so its length is the message minus the nine framing and command bytes.
-			byte[] ret=new byte[dominaplusMessage.Length - STX.Length - receivedAVEBusAsciiMesssageString.Length
+			byte[] ret=new byte[dominaplusMessage.Length - STX.Length - receivedAVEBusAsciiMessageString.Length
 				- GS.Length - ETX.Length - CRC.Length - EOT.Length];
 			// The start offset is STX, three command characters and GS.
-			Array.Copy(dominaplusMessage, STX.Length+receivedAVEBusAsciiMesssageString.Length+GS.Length, 
+			Array.Copy(dominaplusMessage, STX.Length+receivedAVEBusAsciiMessageString.Length+GS.Length, 
 				ret, 0, dominaplusMessage.Length - STX.Length - 3 - GS.Length - ETX.Length - CRC.Length - EOT.Length);
 			
 			return ret;

@@ -26,12 +26,12 @@ namespace LibSelravan
         public Int32 passedStopBits = DEFAULT_STOPBITS;
         public SerialPort comport;
         /// <summary>
-        /// This flag guards pengindCommands. Callers and the polling thread check it and set it
-        /// while they hold the lock on pengindCommands, so only one of them has the list at a time.
+        /// This flag guards pendingCommands. Callers and the polling thread check it and set it
+        /// while they hold the lock on pendingCommands, so only one of them has the list at a time.
         /// </summary>
         public Boolean bCommandsQueueLocked = false;
         public Boolean stopPolling = false;
-        public List<SelravanSerialCommand> pengindCommands = new List<SelravanSerialCommand>();
+        public List<SelravanSerialCommand> pendingCommands = new List<SelravanSerialCommand>();
         /// <summary>
         /// The polling thread sets this to true while stopPolling is raised.
         /// internalCommandNewWriteCard waits on it before it uses the port directly.
@@ -773,12 +773,12 @@ namespace LibSelravan
                 Thread.Sleep(10);
                 tentativi++;
             }
-            lock (this.pengindCommands)
+            lock (this.pendingCommands)
             {
                 if (!this.bCommandsQueueLocked)
                 {
                     this.bCommandsQueueLocked = true;
-                    this.pengindCommands.Add(cmd);
+                    this.pendingCommands.Add(cmd);
                     this.bCommandsQueueLocked = false;
                     return true;
                 }
@@ -817,7 +817,7 @@ namespace LibSelravan
                     {
                         this.pollstopped = false;
                         //controlla se ci sono dei comandi da mandare
-                        if (this.pengindCommands.Count > 0)
+                        if (this.pendingCommands.Count > 0)
                         {
                             // The polling thread keeps the flag for the whole pass, so
                             // addSingleCommandInQueue from another thread may time out while a
@@ -826,11 +826,11 @@ namespace LibSelravan
                             {
                                 System.Threading.Thread.Sleep(10);
                             }
-                            lock (this.pengindCommands)
+                            lock (this.pendingCommands)
                             {
                                 this.bCommandsQueueLocked = true;
                             }
-                            foreach (SelravanSerialCommand cmd in this.pengindCommands)
+                            foreach (SelravanSerialCommand cmd in this.pendingCommands)
                             {
                                 if (bDebug)
                                 {
@@ -904,7 +904,7 @@ namespace LibSelravan
                             }
                             // The queue is emptied as a whole after the pass, whether each command
                             // ran or was skipped.
-                            this.pengindCommands.Clear();
+                            this.pendingCommands.Clear();
                             this.bCommandsQueueLocked = false;
                         }
                         else
@@ -2640,7 +2640,7 @@ namespace LibSelravan
         private void internalCommandWriteServiceSubplantsAbilBitmap(Byte serviceSubplantsAbilBitmap)
         {
             bool nak;
-            string serviceSubplansAbilitationString = "";
+            string serviceSubplantsAbilitationString = "";
             Byte[] servicesubplantAbilitation_Byte = System.BitConverter.GetBytes((short)serviceSubplantsAbilBitmap);
             Byte[] parameter = new Byte[] { 0x12, servicesubplantAbilitation_Byte[0] };
             Byte[] cmd = buildCommand(0x03, parameter);
@@ -2650,7 +2650,7 @@ namespace LibSelravan
                 this._cardInfo.serviceSubPlantsAbilBitmap = serviceSubplantsAbilBitmap;
                 if (this._cardInfo.serviceSubPlantsAbilBitmap == 0)
                 {
-                    serviceSubplansAbilitationString = "NONE";
+                    serviceSubplantsAbilitationString = "NONE";
                 }
                 else
                 {
@@ -2659,11 +2659,11 @@ namespace LibSelravan
                     {
                         if (((this._cardInfo.serviceSubPlantsAbilBitmap & (1 << i)) >> i) == 0x01)
                         {
-                            serviceSubplansAbilitationString += (i + 1).ToString()+ "  ";
+                            serviceSubplantsAbilitationString += (i + 1).ToString()+ "  ";
                         }
                     }
                 }
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceSubplantsAbilBitmap, ((Int32)1), _cardInfo.serviceSubPlantsAbilBitmap, "NEW CARD SERVICE SUBPLANT ENABLED : " + serviceSubplansAbilitationString);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceSubplantsAbilBitmap, ((Int32)1), _cardInfo.serviceSubPlantsAbilBitmap, "NEW CARD SERVICE SUBPLANT ENABLED : " + serviceSubplantsAbilitationString);
             }
             else
             {
@@ -2675,7 +2675,7 @@ namespace LibSelravan
         private void internalCommandWriteServiceFloorsAbilBitmap(ushort serviceFloorsAbilBitmap)
         {
             bool nak;
-            string serviceFloorsbilitationString = "";
+            string serviceFloorsAbilitationString = "";
             Byte[] serviceFloorsAbilitation_Byte = System.BitConverter.GetBytes(serviceFloorsAbilBitmap);
             Byte[] parameter = new Byte[] { 0x34, serviceFloorsAbilitation_Byte[0] };
             Byte[] cmd = buildCommand(0x03, parameter);
@@ -2689,7 +2689,7 @@ namespace LibSelravan
                 this._cardInfo.serviceFloorsAbilBitmap = serviceFloorsAbilBitmap;
                 if (this._cardInfo.serviceFloorsAbilBitmap == 0)
                 {
-                    serviceFloorsbilitationString = "NONE";
+                    serviceFloorsAbilitationString = "NONE";
                 }
                 else
                 {
@@ -2698,11 +2698,11 @@ namespace LibSelravan
                     {
                         if (((this._cardInfo.serviceFloorsAbilBitmap & (1 << i)) >> i) == 0x01)
                         {
-                            serviceFloorsbilitationString += (i + 1).ToString()+ "  ";
+                            serviceFloorsAbilitationString += (i + 1).ToString()+ "  ";
                         }
                     }
                 }
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, ((Int32)1), _cardInfo.serviceFloorsAbilBitmap, "NEW CARD SERVICE FLOORS ENABLED : " + serviceFloorsbilitationString);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, ((Int32)1), _cardInfo.serviceFloorsAbilBitmap, "NEW CARD SERVICE FLOORS ENABLED : " + serviceFloorsAbilitationString);
             }
             else
             {
@@ -2905,9 +2905,9 @@ namespace LibSelravan
             this.addSingleCommandInQueue(mycmd);
         }
 
-        public void writeSubPlantCode(ushort newSubPalntCode, ushort uniqueRoomCode)
+        public void writeSubPlantCode(ushort newSubPlantCode, ushort uniqueRoomCode)
         {
-            SelravanSerialCommand mycmd = new SelravanSerialCommand(SelravanCommandType.CommandWriteSubPlantCode, new Object[] { newSubPalntCode, uniqueRoomCode });
+            SelravanSerialCommand mycmd = new SelravanSerialCommand(SelravanCommandType.CommandWriteSubPlantCode, new Object[] { newSubPlantCode, uniqueRoomCode });
             this.addSingleCommandInQueue(mycmd);
         }
 
