@@ -15,11 +15,11 @@ namespace LibSelravan
         /// STX opens the frame. GS separates the command, parameters and fields. RS ends the
         /// parameter block and separates records. ETX closes the body, and EOT follows the CRC.
         /// </summary>
-        private byte STX = (byte)0x02;
-        private byte ETX = (byte)0x03;
-        private byte EOT = (byte)0x04;
-        private byte GS = (byte)0x1d;
-        private byte RS = (byte)0x1e;
+        private byte STX = 0x02;
+        private byte ETX = 0x03;
+        private byte EOT = 0x04;
+        private byte GS = 0x1d;
+        private byte RS = 0x1e;
 
         /// <summary>
         /// Constructor for the IP-View DominaPlus message.

@@ -251,7 +251,7 @@ namespace LibSelravan
                             // a value of 0x5 lists areas 1 and 3.
                             for (i = 0; i < 64; i++)
                             {
-                                if (((cardProps.commonAreasAbilBitmap >> i) & (UInt64)0x01) == (UInt64)0x01)
+                                if (((cardProps.commonAreasAbilBitmap >> i) & 1) == 1)
                                 {
                                     commonAreasStr += (i + 1).ToString()+ "  ";
                                 }
@@ -446,7 +446,7 @@ namespace LibSelravan
             {
                 //Cerco di aprire la porta seriale
                 this.comport.Open();
-                this.manageAndPropagateEvent(SelravanCommandType.EventPortOpened, ((Int32)1), null, "PORT OPENED");
+                this.manageAndPropagateEvent(SelravanCommandType.EventPortOpened, 1, null, "PORT OPENED");
                 //Se la porta seriale è stata aperta nel giusto modo allora lancio l'azione di polling in un 
                 //thread a parte e segnalo che il sistema è online
                 this.online = true;
@@ -455,7 +455,7 @@ namespace LibSelravan
             {
                 //se il try non va a buon fine  , mi segna come non online la scheda . e esco dal metodo
                 this.online = false;
-                this.manageAndPropagateEvent(SelravanCommandType.EventPortClosed, ((Int32)0), null, "PORT CLOSED");
+                this.manageAndPropagateEvent(SelravanCommandType.EventPortClosed, 0, null, "PORT CLOSED");
             }
             // The polling thread is started only after the port has opened. If opening fails, the
             // only result is a PORT CLOSED event with result 0.
@@ -481,12 +481,12 @@ namespace LibSelravan
             {
                 // Any error from Close is ignored so that THREAD STOPPED is always raised.
                 this.comport.Close();
-                this.manageAndPropagateEvent(SelravanCommandType.EventPortClosed, ((Int32)1), null, "PORT CLOSED");
+                this.manageAndPropagateEvent(SelravanCommandType.EventPortClosed, 1, null, "PORT CLOSED");
             }
             catch (Exception)
             {
             }
-            this.manageAndPropagateEvent(SelravanCommandType.EventThreadStopped, ((Int32)1), null, "THREAD STOPPED");
+            this.manageAndPropagateEvent(SelravanCommandType.EventThreadStopped, 1, null, "THREAD STOPPED");
         }
 
         //Metodo che fa le veci di GetState() + , il  metodo lo si chiama per startre e stoppare il ciclo di polling
@@ -570,17 +570,17 @@ namespace LibSelravan
                 // The high half of word 3 packs subplant into bits 12-14, floor into bits 8-11 and
                 // room into bits 0-6, each stored as zero-based. For example, 0x2305 gives
                 // subplant 3, floor 4 and room 6.
-                valuesSnapshot.subPlantCode = (Byte)((byte)((rawMap.getUint16Converting32BitWordHighPart(3) & (0x7000)) >> 12) + 1);
+                valuesSnapshot.subPlantCode = (Byte)(((rawMap.getUint16Converting32BitWordHighPart(3) & (0x7000)) >> 12) + 1);
                 valuesSnapshot.uniqueRoomCode = (ushort)((rawMap.getUint16Converting32BitWordHighPart(3) & (0xffff)));
-                valuesSnapshot.floorNumber = (Byte)((byte)((rawMap.getUint16Converting32BitWordHighPart(3) & (0x0f00)) >> 8) + 1);
-                valuesSnapshot.roomNumber = (Byte)((byte)((rawMap.getUint16Converting32BitWordHighPart(3) & (0x007f)) >> 0) + 1);
+                valuesSnapshot.floorNumber = (Byte)(((rawMap.getUint16Converting32BitWordHighPart(3) & (0x0f00)) >> 8) + 1);
+                valuesSnapshot.roomNumber = (Byte)(((rawMap.getUint16Converting32BitWordHighPart(3) & (0x007f)) >> 0) + 1);
                 // Common-area access spans 64 bits, built from words 18 and 19.
                 valuesSnapshot.commonAreasAbilBitmap = (UInt64)rawMap.getInt64MergingTwo32BitWords(18,19);
                 if ((valuesSnapshot.cardType == (Int32)SelravanSerialManager.cardType.MASTER) || (valuesSnapshot.cardType == (Int32)SelravanSerialManager.cardType.SUBMASTER))
                 {
                     //CARD: MASTER O SUBMASTER
-                    valuesSnapshot.masterCommonAreaConfigured = (Byte)((byte)((rawMap.getByteInside32BitWord(5, 1) + 1)));
-                    valuesSnapshot.masterPayAreaConfigured = (Byte)((byte)((rawMap.getByteInside32BitWord(5, 4) + 1)));
+                    valuesSnapshot.masterCommonAreaConfigured = (Byte)(rawMap.getByteInside32BitWord(5, 1) + 1);
+                    valuesSnapshot.masterPayAreaConfigured = (Byte)(rawMap.getByteInside32BitWord(5, 4) + 1);
                     valuesSnapshot.cardValidityFrom=DateTime.MinValue;
                     valuesSnapshot.cardValidityTo=DateTime.MinValue;
                 }
@@ -599,8 +599,8 @@ namespace LibSelravan
                         // Byte 4 of each word holds the most significant part of the date. The
                         // start date carries no hour, while the end date takes its hour from byte
                         // 1.
-                        valuesSnapshot.cardValidityFrom = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(6,4), (byte)rawMap.getByteInside32BitWord(6,3), (byte)rawMap.getByteInside32BitWord(6,2), ((byte)0), ((byte)0), ((byte)0));
-                        valuesSnapshot.cardValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(5,4), (byte)rawMap.getByteInside32BitWord(5,3), (byte)rawMap.getByteInside32BitWord(5,2), (byte)rawMap.getByteInside32BitWord(5,1), ((byte)0), ((byte)0));
+                        valuesSnapshot.cardValidityFrom = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(6,4), rawMap.getByteInside32BitWord(6,3), rawMap.getByteInside32BitWord(6,2), 0, 0, 0);
+                        valuesSnapshot.cardValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(5,4), rawMap.getByteInside32BitWord(5,3), rawMap.getByteInside32BitWord(5,2), rawMap.getByteInside32BitWord(5,1), 0, 0);
                         valuesSnapshot.masterCommonAreaConfigured = 0;
                         valuesSnapshot.masterPayAreaConfigured = 0;
                     }
@@ -612,8 +612,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea1ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(24,4), (byte)rawMap.getByteInside32BitWord(24,3), (byte)rawMap.getByteInside32BitWord(24,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea1Credits = (byte)rawMap.getByteInside32BitWord(24, 1);
+                        valuesSnapshot.payArea1ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(24,4), rawMap.getByteInside32BitWord(24,3), rawMap.getByteInside32BitWord(24,2),35, 0, 0);
+                        valuesSnapshot.payArea1Credits = rawMap.getByteInside32BitWord(24, 1);
                     }
                     if (rawMap.words[25] == 0)
                     {
@@ -622,8 +622,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea2ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(25,4), (byte)rawMap.getByteInside32BitWord(25,3), (byte)rawMap.getByteInside32BitWord(25,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea2Credits = (byte)rawMap.getByteInside32BitWord(25, 1);
+                        valuesSnapshot.payArea2ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(25,4), rawMap.getByteInside32BitWord(25,3), rawMap.getByteInside32BitWord(25,2),35, 0, 0);
+                        valuesSnapshot.payArea2Credits = rawMap.getByteInside32BitWord(25, 1);
                     }
                     if (rawMap.words[26] == 0)
                     {
@@ -632,8 +632,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea3ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(26,4), (byte)rawMap.getByteInside32BitWord(26,3), (byte)rawMap.getByteInside32BitWord(26,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea3Credits = (byte)rawMap.getByteInside32BitWord(26, 1);
+                        valuesSnapshot.payArea3ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(26,4), rawMap.getByteInside32BitWord(26,3), rawMap.getByteInside32BitWord(26,2),35, 0, 0);
+                        valuesSnapshot.payArea3Credits = rawMap.getByteInside32BitWord(26, 1);
                     }
                     if (rawMap.words[27] == 0)
                     {
@@ -642,8 +642,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea4ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(27,4), (byte)rawMap.getByteInside32BitWord(27,3), (byte)rawMap.getByteInside32BitWord(27,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea4Credits = (byte)rawMap.getByteInside32BitWord(27, 1);
+                        valuesSnapshot.payArea4ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(27,4), rawMap.getByteInside32BitWord(27,3), rawMap.getByteInside32BitWord(27,2),35, 0, 0);
+                        valuesSnapshot.payArea4Credits = rawMap.getByteInside32BitWord(27, 1);
                     }
                     if (rawMap.words[28] == 0)
                     {
@@ -652,8 +652,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea5ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(28,4), (byte)rawMap.getByteInside32BitWord(28,3), (byte)rawMap.getByteInside32BitWord(28,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea5Credits = (byte)rawMap.getByteInside32BitWord(28, 1);
+                        valuesSnapshot.payArea5ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(28,4), rawMap.getByteInside32BitWord(28,3), rawMap.getByteInside32BitWord(28,2),35, 0, 0);
+                        valuesSnapshot.payArea5Credits = rawMap.getByteInside32BitWord(28, 1);
                     }
                     if (rawMap.words[29] == 0)
                     {
@@ -662,8 +662,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea6ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(29,4), (byte)rawMap.getByteInside32BitWord(29,3), (byte)rawMap.getByteInside32BitWord(29,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea6Credits = (byte)rawMap.getByteInside32BitWord(29, 1);
+                        valuesSnapshot.payArea6ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(29,4), rawMap.getByteInside32BitWord(29,3), rawMap.getByteInside32BitWord(29,2),35, 0, 0);
+                        valuesSnapshot.payArea6Credits = rawMap.getByteInside32BitWord(29, 1);
                     }
                     if (rawMap.words[30] == 0)
                     {
@@ -672,8 +672,8 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea7ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(30,4), (byte)rawMap.getByteInside32BitWord(30,3), (byte)rawMap.getByteInside32BitWord(30,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea7Credits = (byte)rawMap.getByteInside32BitWord(30, 1);
+                        valuesSnapshot.payArea7ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(30,4), rawMap.getByteInside32BitWord(30,3), rawMap.getByteInside32BitWord(30,2),35, 0, 0);
+                        valuesSnapshot.payArea7Credits = rawMap.getByteInside32BitWord(30, 1);
                     }
                     if (rawMap.words[31] == 0)
                     {
@@ -682,15 +682,15 @@ namespace LibSelravan
                     }
                     else
                     {
-                        valuesSnapshot.payArea8ValidityTo = SelravanRawMap.ParserDateTime((byte)rawMap.getByteInside32BitWord(31,4), (byte)rawMap.getByteInside32BitWord(31,3), (byte)rawMap.getByteInside32BitWord(31,2),((byte)35), ((byte)0), ((byte)0));
-                        valuesSnapshot.payArea8Credits = (byte)rawMap.getByteInside32BitWord(31, 1);
+                        valuesSnapshot.payArea8ValidityTo = SelravanRawMap.ParserDateTime(rawMap.getByteInside32BitWord(31,4), rawMap.getByteInside32BitWord(31,3), rawMap.getByteInside32BitWord(31,2),35, 0, 0);
+                        valuesSnapshot.payArea8Credits = rawMap.getByteInside32BitWord(31, 1);
                     }
                 }
                 /////////////////////////////////////////////////////////////
                 //SERVIZI   (CAMERIERI,SERVIZI GEN.)
                 /////////////////////////////////////////////////////////////
-                valuesSnapshot.serviceSubPlantsAbilBitmap = (Byte)((byte)rawMap.getByteInside32BitWord(4,3));
-                valuesSnapshot.serviceFloorsAbilBitmap = (ushort)(rawMap.getUint16Converting32BitWordLowPart(13));
+                valuesSnapshot.serviceSubPlantsAbilBitmap = rawMap.getByteInside32BitWord(4,3);
+                valuesSnapshot.serviceFloorsAbilBitmap = rawMap.getUint16Converting32BitWordLowPart(13);
                 // The map is kept by reference, not copied, so later changes to this map also show
                 // up in _cardInfo.rawMap.
                 valuesSnapshot.rawMap = rawMap;
@@ -717,12 +717,12 @@ namespace LibSelravan
                     _cardInfo.rawMap.reinitializeWords();
                 }
                 _cardPresence = value;
-                if ((int)value != lastCardStatusCommunicated)
+                if (value != lastCardStatusCommunicated)
                 {
-                    lastCardStatusCommunicated = (int)value;
+                    lastCardStatusCommunicated = value;
                     Console.ForegroundColor = ConsoleColor.DarkYellow;
                     Console.WriteLine("[" + System.DateTime.Now.ToString() + "] - [LibSelravan] CARD NOT PRESENT [value=" + value + "]");
-                    this.manageAndPropagateEvent(SelravanCommandType.EventCardRemoved, ((Int32)1), null, "CARD REMOVED");
+                    this.manageAndPropagateEvent(SelravanCommandType.EventCardRemoved, 1, null, "CARD REMOVED");
                 }
             }
             else
@@ -737,12 +737,12 @@ namespace LibSelravan
                     }
                     else
                     {
-                        if ((int)value != lastCardStatusCommunicated)
+                        if (value != lastCardStatusCommunicated)
                         {
-                            lastCardStatusCommunicated = (int)value;
+                            lastCardStatusCommunicated = value;
                             Console.ForegroundColor = ConsoleColor.Green;
                             Console.WriteLine("[" + System.DateTime.Now.ToString() + "] - [LibSelravan] CARD PRESENT     [value=" + value + "]");
-                            this.manageAndPropagateEvent(SelravanCommandType.EventCardPresent, ((Int32)1), null, "CARD PRESENT");
+                            this.manageAndPropagateEvent(SelravanCommandType.EventCardPresent, 1, null, "CARD PRESENT");
                         }
                         // A whole-card read is queued every time presence is confirmed, so
                         // _cardInfo is filled again for each new card.
@@ -788,7 +788,7 @@ namespace LibSelravan
 
         private void pollingProcedure()
         {
-            manageAndPropagateEvent(SelravanCommandType.EventThreadStarted, ((Int32)1), null, "THREAD STARTED");
+            manageAndPropagateEvent(SelravanCommandType.EventThreadStarted, 1, null, "THREAD STARTED");
             // Each cycle does one of two things: either it runs every queued command, or it sends
             // one presence query. It then sleeps 200 ms.
             while (!this.isKilled)
@@ -806,7 +806,7 @@ namespace LibSelravan
                             comport.Close();
                             comport.Open();
                             online = true;
-                            manageAndPropagateEvent(SelravanCommandType.EventPortOpened, ((Int32)1), null, "PORT OPENED");
+                            manageAndPropagateEvent(SelravanCommandType.EventPortOpened, 1, null, "PORT OPENED");
                         }
                     }
                     catch (Exception)
@@ -1029,7 +1029,7 @@ namespace LibSelravan
             catch (Exception)
             {
                 online = false;
-                this.manageAndPropagateEvent(SelravanCommandType.EventPortClosed, ((Int32)1), null, "PORT CLOSED");
+                this.manageAndPropagateEvent(SelravanCommandType.EventPortClosed, 1, null, "PORT CLOSED");
                 nak = true;
                 return new byte[]{};
             }
@@ -1057,14 +1057,14 @@ namespace LibSelravan
             {
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadSelravanFirmwareVersion, ((Int32)1), rispo[2], "SELRAVAN FIRMWARE VERSION: " + rispo[2].ToString("X2"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadSelravanFirmwareVersion, 1, rispo[2], "SELRAVAN FIRMWARE VERSION: " + rispo[2].ToString("X2"));
                 }
             }
             else
             {
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadSelravanFirmwareVersion, ((Int32)0), ((Int32)0), "SELRAVAN FIRMWARE VERSION ERROR");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadSelravanFirmwareVersion, 0, 0, "SELRAVAN FIRMWARE VERSION ERROR");
                 }
             }
         }
@@ -1081,7 +1081,7 @@ namespace LibSelravan
             {
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadByte, ((Int32)1), rispo[2], "BYTE " + byteAddress.ToString("X2") + ": " + rispo[2].ToString("X2"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadByte, 1, rispo[2], "BYTE " + byteAddress.ToString("X2") + ": " + rispo[2].ToString("X2"));
                 }
                 else
                 {
@@ -1099,7 +1099,7 @@ namespace LibSelravan
             {
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadByte, ((Int32)0), ((Int32)0), "BYTE " + byteAddress.ToString("X2") + " READ ERROR");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadByte, 0, 0, "BYTE " + byteAddress.ToString("X2") + " READ ERROR");
                 }
             }
 
@@ -1111,7 +1111,7 @@ namespace LibSelravan
                 if ( numberOfPendingReadBytesRXBeforeEnablingEventHandler == 0 )
                 {
                     bEventHandlerSuspended = false;
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadMap, ((Int32)1), null, strMemoryMapRepresentation);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadMap, 1, null, strMemoryMapRepresentation);
                 }
             }
         }
@@ -1134,7 +1134,7 @@ namespace LibSelravan
                 
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadWord, ((Int32)1), ret, "WORD " + wordNumber.ToString("X2") + ": " + wordString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadWord, 1, ret, "WORD " + wordNumber.ToString("X2") + ": " + wordString);
                 }
                 else
                 {
@@ -1144,7 +1144,7 @@ namespace LibSelravan
             else
             {
                 ret = null;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadByte, ((Int32)0), ret, "WORD" + wordNumber.ToString("X2") + " READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadByte, 0, ret, "WORD" + wordNumber.ToString("X2") + " READ ERROR");
             }
 
             if ( numberOfPendingReadWordsRXBeforeEnablingEventHandler > 0 )
@@ -1153,7 +1153,7 @@ namespace LibSelravan
                 if ( numberOfPendingReadWordsRXBeforeEnablingEventHandler == 0 )
                 {
                     bEventHandlerSuspended = false;
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadMap, ((Int32)1), null, strMemoryMapRepresentation);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadMap, 1, null, strMemoryMapRepresentation);
                 }
             }
         }
@@ -1175,15 +1175,15 @@ namespace LibSelravan
                     _cardInfo.cardValidityFrom = DateTime.MinValue;
                     if(!bEventHandlerSuspended)
                     {
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, ((Int32)1), _cardInfo, "CARD WITH NO START EXPIRATION DATE");
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, 1, _cardInfo, "CARD WITH NO START EXPIRATION DATE");
                     }
                 }
                 else
                 {
-                    _cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(((byte)rispo[5]), ((byte)rispo[4]), ((byte)rispo[3]), ((byte)0), ((byte)0), ((byte)0));
+                    _cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(rispo[5], rispo[4], rispo[3], 0, 0, 0);
                     if(!bEventHandlerSuspended)
                     {
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, ((Int32)1), _cardInfo, "CARD START VALIDITY: " + _cardInfo.cardValidityFrom.ToString());
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, 1, _cardInfo, "CARD START VALIDITY: " + _cardInfo.cardValidityFrom.ToString());
                     }
                 }
             }
@@ -1192,7 +1192,7 @@ namespace LibSelravan
                 _cardInfo.cardValidityFrom = DateTime.MinValue;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, ((Int32)0), _cardInfo, "ERROR IN READING CARD START VALIDITY: " + _cardInfo.cardValidityFrom.ToString());
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityStart, 0, _cardInfo, "ERROR IN READING CARD START VALIDITY: " + _cardInfo.cardValidityFrom.ToString());
                 }
             }
         }
@@ -1213,15 +1213,15 @@ namespace LibSelravan
                     _cardInfo.cardValidityTo = DateTime.MinValue;
                     if(!bEventHandlerSuspended)
                     {
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityEnd, ((Int32)1), _cardInfo, "CARD WITH NO END   EXPIRATION DATE");
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityEnd, 1, _cardInfo, "CARD WITH NO END   EXPIRATION DATE");
                     }
                 }
                 else
                 {
-                    _cardInfo.cardValidityTo = SelravanRawMap.ParserDateTime(((byte)rispo[5]), ((byte)rispo[4]), ((byte)rispo[3]), ((byte)rispo[2]), ((byte)0), ((byte)0));
+                    _cardInfo.cardValidityTo = SelravanRawMap.ParserDateTime(rispo[5], rispo[4], rispo[3], rispo[2], 0, 0);
                     if(!bEventHandlerSuspended)
                     {
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityEnd, ((Int32)1), _cardInfo, "CARD END   VALIDITY: " + _cardInfo.cardValidityTo.ToString());
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityEnd, 1, _cardInfo, "CARD END   VALIDITY: " + _cardInfo.cardValidityTo.ToString());
                     }
                 }
             }
@@ -1230,7 +1230,7 @@ namespace LibSelravan
                 _cardInfo.cardValidityTo = DateTime.MinValue;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityEnd, ((Int32)0), _cardInfo, "ERROR IN READING CARD END   VALIDITY: " + _cardInfo.cardValidityTo.ToString());
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadValidityEnd, 0, _cardInfo, "ERROR IN READING CARD END   VALIDITY: " + _cardInfo.cardValidityTo.ToString());
                 }
             }
         }
@@ -1249,7 +1249,7 @@ namespace LibSelravan
                 _cardInfo.plantCode = (ushort)((rispo[3]<<8) | (rispo[2]));
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)1), _cardInfo, "CARD PLANT CODE   : " + rispo[3].ToString("X2") + rispo[2].ToString("X2"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, 1, _cardInfo, "CARD PLANT CODE   : " + rispo[3].ToString("X2") + rispo[2].ToString("X2"));
                 }
             }
             else
@@ -1257,7 +1257,7 @@ namespace LibSelravan
                 _cardInfo.plantCode = 0;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)0), _cardInfo, "CARD PLANT CODE: NAK");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, 0, _cardInfo, "CARD PLANT CODE: NAK");
                 }
             }
         }
@@ -1275,7 +1275,7 @@ namespace LibSelravan
                 _cardInfo.floorNumber = (Byte)((rispo[5] & 0x0f) + 1);
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, ((Int32)1), _cardInfo, "CARD FLOOR NUMBER : " + ((rispo[5] & 0x0f) + 1).ToString("D4"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, 1, _cardInfo, "CARD FLOOR NUMBER : " + ((rispo[5] & 0x0f) + 1).ToString("D4"));
                 }
             }
             else
@@ -1283,7 +1283,7 @@ namespace LibSelravan
                 _cardInfo.floorNumber = 0;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, ((Int32)0), _cardInfo, "CARD FLOOR NUMBER: NAK");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadFloorNumber, 0, _cardInfo, "CARD FLOOR NUMBER: NAK");
                 }
             }
         }
@@ -1302,7 +1302,7 @@ namespace LibSelravan
                 _cardInfo.uniqueRoomCode = BitConverter.ToUInt16(new byte[] { rispo[4], rispo[5] }, 0);
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadUniqueRoomCode, ((Int32)1), _cardInfo, "CARD UNIQUE ROOM CODE  : " + ((rispo[5] << 8) + rispo[4]).ToString("X4"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadUniqueRoomCode, 1, _cardInfo, "CARD UNIQUE ROOM CODE  : " + ((rispo[5] << 8) + rispo[4]).ToString("X4"));
                 }
             }
             else
@@ -1310,7 +1310,7 @@ namespace LibSelravan
                 _cardInfo.uniqueRoomCode = 0;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadUniqueRoomCode, ((Int32)0), _cardInfo, "CARD UNIQUE ROOM CODE  : NAK");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadUniqueRoomCode, 0, _cardInfo, "CARD UNIQUE ROOM CODE  : NAK");
                 }
             }
         }
@@ -1329,7 +1329,7 @@ namespace LibSelravan
                 _cardInfo.subPlantCode = (Byte)((rispo[2] >> 4) + 1);
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)1), _cardInfo, "CARD SUBPLANT CODE: " + ((rispo[2] >> 4) + 1).ToString("D4"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, 1, _cardInfo, "CARD SUBPLANT CODE: " + ((rispo[2] >> 4) + 1).ToString("D4"));
                 }
             }
             else
@@ -1337,7 +1337,7 @@ namespace LibSelravan
                 _cardInfo.subPlantCode = 0;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)0), _cardInfo, "CARD SUBPLANT CODE ERROR");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, 0, _cardInfo, "CARD SUBPLANT CODE ERROR");
                 }
             }
         }
@@ -1355,7 +1355,7 @@ namespace LibSelravan
                 _cardInfo.guestNumber = BitConverter.ToUInt16(new byte[] { rispo[2], rispo[3] }, 0);
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)1), _cardInfo, "CARD GUEST NUMBER : " + _cardInfo.guestNumber.ToString("X4"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, 1, _cardInfo, "CARD GUEST NUMBER : " + _cardInfo.guestNumber.ToString("X4"));
                 }
             }
             else
@@ -1363,7 +1363,7 @@ namespace LibSelravan
                 _cardInfo.guestNumber = 0;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, ((Int32)0), _cardInfo, "GUEST NUMBER READ ERROR : " + _cardInfo.guestNumber.ToString("X4"));
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPlantCode, 0, _cardInfo, "GUEST NUMBER READ ERROR : " + _cardInfo.guestNumber.ToString("X4"));
                 }
             }
         }
@@ -1394,7 +1394,7 @@ namespace LibSelravan
                 }
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, ((Int32)1), _cardInfo, "CARD TYPE         : " + cardtypeString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, 1, _cardInfo, "CARD TYPE         : " + cardtypeString);
                 }
             }
             else
@@ -1403,7 +1403,7 @@ namespace LibSelravan
                 _cardInfo.cardType = (Int32)cardType.GUEST;
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, ((Int32)0), _cardInfo, "CARD TYPE ERROR");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, 0, _cardInfo, "CARD TYPE ERROR");
                 }
             }
         }
@@ -1427,14 +1427,14 @@ namespace LibSelravan
                 string cardnumberString = DSN[3].ToString("X2") + DSN[2].ToString("X2") + DSN[1].ToString("X2") + DSN[0].ToString("X2");
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadDSN, ((Int32)1), _cardInfo, "CARD NUMBER       : " + cardnumberString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadDSN, 1, _cardInfo, "CARD NUMBER       : " + cardnumberString);
                 }
             }
             else
             {
                 if(!bEventHandlerSuspended)
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadDSN, ((Int32)0), _cardInfo, "CARD ERROR");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadDSN, 0, _cardInfo, "CARD ERROR");
                 }
                 _cardInfo.cardSerialNumber = 0;
             }
@@ -1453,12 +1453,12 @@ namespace LibSelravan
             if (nak == false)
             {
                 _cardInfo.masterCommonAreaConfigured = rispo[2];
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterCommonArea, ((Int32)1), _cardInfo, "MASTER COMMON AREA         : " + _cardInfo.masterCommonAreaConfigured.ToString());
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterCommonArea, 1, _cardInfo, "MASTER COMMON AREA         : " + _cardInfo.masterCommonAreaConfigured.ToString());
             }
             else
             {
                 _cardInfo.masterCommonAreaConfigured = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterCommonArea, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterCommonArea, 0, _cardInfo, "CARD READ ERROR");
             }
         }
 
@@ -1473,12 +1473,12 @@ namespace LibSelravan
             if (nak == false)
             {
                 _cardInfo.masterPayAreaConfigured = rispo[2];
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterPayArea, ((Int32)1), _cardInfo, "MASTER PAY AREA         : " + _cardInfo.masterPayAreaConfigured.ToString());
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterPayArea, 1, _cardInfo, "MASTER PAY AREA         : " + _cardInfo.masterPayAreaConfigured.ToString());
             }
             else
             {
                 _cardInfo.masterPayAreaConfigured = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterPayArea, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadMasterPayArea, 0, _cardInfo, "CARD READ ERROR");
             }
         }
 
@@ -1510,12 +1510,12 @@ namespace LibSelravan
                         }
                     }
                 }
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadServiceSubplantsAbilBitmap, ((Int32)1), _cardInfo, "SERVICE CARD SUBPLANTS ENABLED : " + serviceSubplantAbilitationString);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadServiceSubplantsAbilBitmap, 1, _cardInfo, "SERVICE CARD SUBPLANTS ENABLED : " + serviceSubplantAbilitationString);
             }
             else
             {
                 _cardInfo.serviceSubPlantsAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadServiceSubplantsAbilBitmap, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadServiceSubplantsAbilBitmap, 0, _cardInfo, "CARD READ ERROR");
             }
         }
 
@@ -1547,12 +1547,12 @@ namespace LibSelravan
                         }
                     }
                 }
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, ((Int32)1), _cardInfo, "SERVICE CARD FLOORS ENABLED : " + serviceFloorAbilitationString);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, 1, _cardInfo, "SERVICE CARD FLOORS ENABLED : " + serviceFloorAbilitationString);
             }
             else
             {
                 _cardInfo.serviceFloorsAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, 0, _cardInfo, "CARD READ ERROR");
             }
         }
 
@@ -1587,24 +1587,24 @@ namespace LibSelravan
                         Int32 i;
                         for (i = 0; i < 64; i++)
                         {
-                            if (((_cardInfo.commonAreasAbilBitmap >> i) & (UInt64)0x01) == (UInt64)0x01)
+                            if (((_cardInfo.commonAreasAbilBitmap >> i) & 1) == 1)
                             {
                                 commonAreasString += (i + 1).ToString()+ "  ";
                             }
                         }
                     }
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, ((Int32)1), _cardInfo, "NEW SERVICE CARD COMMON AREAS ENABLED : " + commonAreasString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, 1, _cardInfo, "NEW SERVICE CARD COMMON AREAS ENABLED : " + commonAreasString);
                 }
                 else
                 {
                     _cardInfo.commonAreasAbilBitmap = 0;
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, 0, _cardInfo, "CARD READ ERROR");
                 }
             }
             else
             {
                 _cardInfo.commonAreasAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadCommonAreasAbilBitmap, 0, _cardInfo, "CARD READ ERROR");
             }
         }
 
@@ -1658,7 +1658,7 @@ namespace LibSelravan
                             _cardInfo.payArea8ValidityTo = DateTime.MinValue;
                             break;
                     }
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPayAreaData, ((Int32)1), _cardInfo, "PAY AREA " + payAreaNumber.ToString() + " DISABLE");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandReadPayAreaData, 1, _cardInfo, "PAY AREA " + payAreaNumber.ToString() + " DISABLE");
                 }
                 else
                 {
@@ -1705,14 +1705,14 @@ namespace LibSelravan
                             expDate = _cardInfo.payArea8ValidityTo;
                             break;
                     }
-					this.manageAndPropagateEvent(SelravanCommandType.CommandReadPayAreaData, ((Int32)1), _cardInfo, "PAY AREA " + payAreaNumber.ToString() + " ENABLED WHIT EXPIRATION " + expDate.ToString()+ " AND CREDITS " + rispo[2].ToString());
+					this.manageAndPropagateEvent(SelravanCommandType.CommandReadPayAreaData, 1, _cardInfo, "PAY AREA " + payAreaNumber.ToString() + " ENABLED WHIT EXPIRATION " + expDate.ToString()+ " AND CREDITS " + rispo[2].ToString());
                     
                 }
             }
             else
             {
                 _cardInfo.commonAreasAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandReadPayAreaData, ((Int32)0), _cardInfo, "CARD READ ERROR");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandReadPayAreaData, 0, _cardInfo, "CARD READ ERROR");
             }
         }
 
@@ -1742,7 +1742,7 @@ namespace LibSelravan
                     this.setCardStructure(rawMap);
                     if (!bEventHandlerSuspended)
                     {
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadWholeCard, ((Int32)1), _cardInfo, "CARD_INFO");
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadWholeCard, 1, _cardInfo, "CARD_INFO");
                     }
                 }
                 else
@@ -1753,7 +1753,7 @@ namespace LibSelravan
                     }
                     if (!bEventHandlerSuspended)
                     {
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadWholeCard, ((Int32)0), _cardInfo, "CARD_INFO");
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandReadWholeCard, 0, _cardInfo, "CARD_INFO");
                     }
                 }
             }
@@ -2007,7 +2007,7 @@ namespace LibSelravan
                 ModifiedMap.words[5] = SelravanRawMap.FormatDateTimeToUint(info.cardValidityTo);
                 ModifiedMap.words[6] = SelravanRawMap.FormatDateTimeToUint(info.cardValidityFrom);
                 // Byte 1 of word 6 is cleared after the start date has been formatted.
-                ModifiedMap.setByteInside32BitWord(6, 1, (Byte)0);
+                ModifiedMap.setByteInside32BitWord(6, 1, 0);
             }
             else
             {
@@ -2038,7 +2038,7 @@ namespace LibSelravan
                 {
                     wordToWrite = i;
                     Int32 tentativi = 0;
-                    while (!this.addSingleCommandInQueue(new SelravanSerialCommand(SelravanCommandType.CommandWriteWord, new object[] { ((Int32)(i)), ModifiedMap.words[i] })) && tentativi < 3)
+                    while (!this.addSingleCommandInQueue(new SelravanSerialCommand(SelravanCommandType.CommandWriteWord, new object[] { i, ModifiedMap.words[i] })) && tentativi < 3)
 
                     {
                         tentativi++;
@@ -2127,7 +2127,7 @@ namespace LibSelravan
             {
                 ModifiedMap.words[5] = SelravanRawMap.FormatDateTimeToUint(info.cardValidityTo);
                 ModifiedMap.words[6] = SelravanRawMap.FormatDateTimeToUint(info.cardValidityFrom);
-                ModifiedMap.setByteInside32BitWord(6, 1, (Byte)0);
+                ModifiedMap.setByteInside32BitWord(6, 1, 0);
             }
             else
             {
@@ -2224,19 +2224,19 @@ namespace LibSelravan
             // than 255.
             System.Byte[] parameter = new System.Byte[] { System.Convert.ToByte(number * 4), word_Byte[0], word_Byte[1], word_Byte[2], word_Byte[3] };
             bool nak = false;
-            System.Byte[] cmd = this.buildCommand((System.Byte)0x13, parameter);
+            System.Byte[] cmd = this.buildCommand(0x13, parameter);
             //nel try viene inviato il comando alla scheda e si attende una risposta se non si riceve una risposta valida viene lanciato
             //un codice di errore nel catch.
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteWord, ((System.Int32)1), _cardInfo, "WRITE WORD NUMBER" + number);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteWord, 1, _cardInfo, "WRITE WORD NUMBER" + number);
                 this.lastWritten = number;
                 return true;
             }
             else
             {
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteWord, ((Int32)0), _cardInfo, "ERROR IN WRITE WORD NUMBER" + number);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteWord, 0, _cardInfo, "ERROR IN WRITE WORD NUMBER" + number);
                 return false;
             }
         }
@@ -2246,18 +2246,18 @@ namespace LibSelravan
             bool nak;
             // Command 3 writes one byte. Byte address 0x13 is the card-type byte in word 4.
             Byte[] parameter = new Byte[] {0x13,Convert.ToByte(cardType) };
-            Byte[] cmd = this.buildCommand((System.Byte)3, parameter);
+            Byte[] cmd = this.buildCommand(3, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
                 this._cardInfo.cardType = (Byte)cardType;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, ((Int32)1), _cardInfo.cardType, "NEW CARD TYPE  : " + cardType.ToString());
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, 1, _cardInfo.cardType, "NEW CARD TYPE  : " + cardType.ToString());
                 return true;
             }
             else
             {
                 this._cardInfo.cardType = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, ((Int32)0), _cardInfo.cardType, "ERROR IN WRITING CARD TYPE  " + cardType.ToString());
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCardType, 0, _cardInfo.cardType, "ERROR IN WRITING CARD TYPE  " + cardType.ToString());
                 return false;
             }
         }
@@ -2278,12 +2278,12 @@ namespace LibSelravan
             if (nak == false)
             {
                 this._cardInfo.subPlantCode = (Byte)(subPlantCode + 1);
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteSubPlantCode, ((Int32)1), _cardInfo.subPlantCode, "NEW CARD SUBPLANT CODE  : " + (subPlantCode + 1).ToString("D1"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteSubPlantCode, 1, _cardInfo.subPlantCode, "NEW CARD SUBPLANT CODE  : " + (subPlantCode + 1).ToString("D1"));
             }
             else
             {
                 this._cardInfo.subPlantCode = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteSubPlantCode, ((Int32)0), _cardInfo.subPlantCode, "ERROR IN WRITING SUBPLANT CODE  " + (subPlantCode + 1).ToString("D1"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteSubPlantCode, 0, _cardInfo.subPlantCode, "ERROR IN WRITING SUBPLANT CODE  " + (subPlantCode + 1).ToString("D1"));
             }
         }
 
@@ -2301,12 +2301,12 @@ namespace LibSelravan
             if (nak == false)
             {
                 this._cardInfo.floorNumber = (Byte)(floorNumber + 1);
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, ((Int32)1), _cardInfo.floorNumber, "NEW CARD FLOOR NUMBER  : " + (floorNumber + 1).ToString("D1"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, 1, _cardInfo.floorNumber, "NEW CARD FLOOR NUMBER  : " + (floorNumber + 1).ToString("D1"));
             }
             else
             {
                 this._cardInfo.floorNumber = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, ((Int32)0), _cardInfo.floorNumber, "ERROR IN WRITING FLOOR NUMBER  " + (floorNumber + 1).ToString("D1"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteFloorNumber, 0, _cardInfo.floorNumber, "ERROR IN WRITING FLOOR NUMBER  " + (floorNumber + 1).ToString("D1"));
             }
         }
 
@@ -2324,12 +2324,12 @@ namespace LibSelravan
             if (nak == false)
             {
                 this._cardInfo.roomNumber = (Byte)(roomNumber + 1);
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, ((Int32)1), _cardInfo.roomNumber, "NEW CARD ROOM NUMBER  : " + (roomNumber + 1).ToString("D4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, 1, _cardInfo.roomNumber, "NEW CARD ROOM NUMBER  : " + (roomNumber + 1).ToString("D4"));
             }
             else
             {
                 this._cardInfo.roomNumber = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, ((Int32)0), _cardInfo.roomNumber, "ERROR IN WRITING ROOM NUMBER  " + (roomNumber + 1).ToString("D4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteRoomNumber, 0, _cardInfo.roomNumber, "ERROR IN WRITING ROOM NUMBER  " + (roomNumber + 1).ToString("D4"));
             }
         }
 
@@ -2347,12 +2347,12 @@ namespace LibSelravan
             if (nak == false)
             {
                 this._cardInfo.uniqueRoomCode = roomCode;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteUniqueRoomCode, ((Int32)1), _cardInfo.uniqueRoomCode, "NEW CARD UNIQUE ROOM CODE  : " + roomCode.ToString("X4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteUniqueRoomCode, 1, _cardInfo.uniqueRoomCode, "NEW CARD UNIQUE ROOM CODE  : " + roomCode.ToString("X4"));
             }
             else
             {
                 this._cardInfo.uniqueRoomCode = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteUniqueRoomCode, ((Int32)0), _cardInfo.uniqueRoomCode, "ERROR IN WRITING UNIQUE ROOM CODE  " + roomCode.ToString("X4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteUniqueRoomCode, 0, _cardInfo.uniqueRoomCode, "ERROR IN WRITING UNIQUE ROOM CODE  " + roomCode.ToString("X4"));
             }
         }
 
@@ -2370,13 +2370,13 @@ namespace LibSelravan
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.plantCode = (ushort)code;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWritePlantCode, ((Int32)1), _cardInfo.plantCode, "NEW CARD PLANT CODE  : " + code.ToString("X4"));
+                this._cardInfo.plantCode = code;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWritePlantCode, 1, _cardInfo.plantCode, "NEW CARD PLANT CODE  : " + code.ToString("X4"));
             }
             else
             {
                 this._cardInfo.plantCode = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWritePlantCode, ((Int32)0), _cardInfo.plantCode, "ERROR IN WRITING PLANT CODE  " + code.ToString("X4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWritePlantCode, 0, _cardInfo.plantCode, "ERROR IN WRITING PLANT CODE  " + code.ToString("X4"));
             }
         }
 
@@ -2395,13 +2395,13 @@ namespace LibSelravan
             rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.guestNumber = (ushort)code;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteGuestNumber, ((Int32)1), _cardInfo.guestNumber, "NEW CARD GUEST NUMBER  : " + code.ToString("X4"));
+                this._cardInfo.guestNumber = code;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteGuestNumber, 1, _cardInfo.guestNumber, "NEW CARD GUEST NUMBER  : " + code.ToString("X4"));
             }
             else
             {
                 this._cardInfo.guestNumber = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteGuestNumber, ((Int32)0), _cardInfo.guestNumber, "ERROR IN WRITING GUEST NUMBER  " + code.ToString("X4"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteGuestNumber, 0, _cardInfo.guestNumber, "ERROR IN WRITING GUEST NUMBER  " + code.ToString("X4"));
             }
         }
 
@@ -2414,13 +2414,13 @@ namespace LibSelravan
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.masterCommonAreaConfigured = (Byte)commonAreaNumber;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterCommonArea, ((Int32)1), _cardInfo.masterCommonAreaConfigured, "NEW CARD MASTER COMMON AREA  : " + (commonAreaNumber + 1).ToString("D1"));
+                this._cardInfo.masterCommonAreaConfigured = commonAreaNumber;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterCommonArea, 1, _cardInfo.masterCommonAreaConfigured, "NEW CARD MASTER COMMON AREA  : " + (commonAreaNumber + 1).ToString("D1"));
             }
             else
             {
                 this._cardInfo.masterCommonAreaConfigured = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterCommonArea, ((Int32)0), _cardInfo.masterCommonAreaConfigured, "ERROR IN WRITING MASTER COMMON AREA   " + (commonAreaNumber + 1).ToString("D1"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterCommonArea, 0, _cardInfo.masterCommonAreaConfigured, "ERROR IN WRITING MASTER COMMON AREA   " + (commonAreaNumber + 1).ToString("D1"));
             }
         }
 
@@ -2433,13 +2433,13 @@ namespace LibSelravan
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                this._cardInfo.masterPayAreaConfigured = (Byte)payAreaNumber;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterPayArea, ((Int32)1), _cardInfo.masterPayAreaConfigured, "NEW CARD MASTER PAY AREA  : " + (payAreaNumber + 1).ToString("D1"));
+                this._cardInfo.masterPayAreaConfigured = payAreaNumber;
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterPayArea, 1, _cardInfo.masterPayAreaConfigured, "NEW CARD MASTER PAY AREA  : " + (payAreaNumber + 1).ToString("D1"));
             }
             else
             {
                 this._cardInfo.masterPayAreaConfigured = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterPayArea, ((Int32)0), _cardInfo.masterPayAreaConfigured, "ERROR IN WRITING MASTER PAY AREAE  " + (payAreaNumber + 1).ToString("D1"));
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteMasterPayArea, 0, _cardInfo.masterPayAreaConfigured, "ERROR IN WRITING MASTER PAY AREAE  " + (payAreaNumber + 1).ToString("D1"));
             }
         }
 
@@ -2467,18 +2467,18 @@ namespace LibSelravan
             {
                 if (noexp)
                 {
-                    this._cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], (Byte)0, (Byte)0);
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityStart, ((Int32)1), _cardInfo.cardValidityFrom, "CARD WITH NO EXPIRATION");
+                    this._cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], 0, 0);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityStart, 1, _cardInfo.cardValidityFrom, "CARD WITH NO EXPIRATION");
                 }
                 else
                 {
-                    this._cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], (Byte)0, (Byte)0);
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityStart, ((Int32)1), _cardInfo.cardValidityFrom, "NEW CARD VALIDITY START : " + _cardInfo.cardValidityFrom.ToString());
+                    this._cardInfo.cardValidityFrom = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], 0, 0);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityStart, 1, _cardInfo.cardValidityFrom, "NEW CARD VALIDITY START : " + _cardInfo.cardValidityFrom.ToString());
                 }
             }
             else
             {
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityStart, ((Int32)0), _cardInfo.cardValidityFrom, "ERROR IN WRITING CARD VALIDITY START");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityStart, 0, _cardInfo.cardValidityFrom, "ERROR IN WRITING CARD VALIDITY START");
             }
         }
 
@@ -2550,7 +2550,7 @@ namespace LibSelravan
                                 _cardInfo.payArea8ValidityTo = DateTime.MinValue;
                                 break;
                         }
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandWritePayAreaData, ((Int32)1), (Int32)0, "CARD PAY AREA " + payAreaNumber.ToString() + " DISABLED");
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandWritePayAreaData, 1, 0, "CARD PAY AREA " + payAreaNumber.ToString() + " DISABLED");
                     }
                     else
                     {
@@ -2589,12 +2589,12 @@ namespace LibSelravan
                                 _cardInfo.payArea8ValidityTo = expaData;
                                 break;
                         }
-                        this.manageAndPropagateEvent(SelravanCommandType.CommandWritePayAreaData, ((Int32)1), (Int32)0, "CARD PAY AREA " + payAreaNumber.ToString() + " ENABLED WITH EXPIRATION " + expaData.ToString() + "AND CREDITS " + credits.ToString());
+                        this.manageAndPropagateEvent(SelravanCommandType.CommandWritePayAreaData, 1, 0, "CARD PAY AREA " + payAreaNumber.ToString() + " ENABLED WITH EXPIRATION " + expaData.ToString() + "AND CREDITS " + credits.ToString());
                     }
                 }
                 else
                 {
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWritePayAreaData, ((Int32)0), (Int32)0, "ERROR IN WRITING CARD PAY AREA " + payAreaNumber.ToString());
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWritePayAreaData, 0, 0, "ERROR IN WRITING CARD PAY AREA " + payAreaNumber.ToString());
                 }
             }
         }
@@ -2622,18 +2622,18 @@ namespace LibSelravan
             {
                 if (noexp)
                 {
-                    this._cardInfo.cardValidityTo = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], (Byte)0, (Byte)0);
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityEnd, ((Int32)1), _cardInfo.cardValidityTo, "CARD WITH NO EXPIRATION");
+                    this._cardInfo.cardValidityTo = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], 0, 0);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityEnd, 1, _cardInfo.cardValidityTo, "CARD WITH NO EXPIRATION");
                 }
                 else
                 {
-                    this._cardInfo.cardValidityTo = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], (Byte)0, (Byte)0);
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityEnd, ((Int32)1), _cardInfo.cardValidityTo, "NEW CARD VALIDITY END : " + _cardInfo.cardValidityTo.ToString());
+                    this._cardInfo.cardValidityTo = SelravanRawMap.ParserDateTime(data[0], data[1], data[2], data[3], 0, 0);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityEnd, 1, _cardInfo.cardValidityTo, "NEW CARD VALIDITY END : " + _cardInfo.cardValidityTo.ToString());
                 }
             }
             else
             {
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityEnd, ((Int32)0), _cardInfo.cardValidityTo, "ERROR IN WRITING CARD VALIDITY END");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteValidityEnd, 0, _cardInfo.cardValidityTo, "ERROR IN WRITING CARD VALIDITY END");
             }
         }
 
@@ -2663,12 +2663,12 @@ namespace LibSelravan
                         }
                     }
                 }
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceSubplantsAbilBitmap, ((Int32)1), _cardInfo.serviceSubPlantsAbilBitmap, "NEW CARD SERVICE SUBPLANT ENABLED : " + serviceSubplantsAbilitationString);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceSubplantsAbilBitmap, 1, _cardInfo.serviceSubPlantsAbilBitmap, "NEW CARD SERVICE SUBPLANT ENABLED : " + serviceSubplantsAbilitationString);
             }
             else
             {
                 this._cardInfo.serviceSubPlantsAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceSubplantsAbilBitmap, ((Int32)0), _cardInfo.serviceSubPlantsAbilBitmap, "ERROR IN WRITING SCARD SERVICE SUBPLANTS ENABLED ");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceSubplantsAbilBitmap, 0, _cardInfo.serviceSubPlantsAbilBitmap, "ERROR IN WRITING SCARD SERVICE SUBPLANTS ENABLED ");
             }
         }
 
@@ -2702,12 +2702,12 @@ namespace LibSelravan
                         }
                     }
                 }
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, ((Int32)1), _cardInfo.serviceFloorsAbilBitmap, "NEW CARD SERVICE FLOORS ENABLED : " + serviceFloorsAbilitationString);
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, 1, _cardInfo.serviceFloorsAbilBitmap, "NEW CARD SERVICE FLOORS ENABLED : " + serviceFloorsAbilitationString);
             }
             else
             {
                 this._cardInfo.serviceFloorsAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, ((Int32)0), _cardInfo.serviceFloorsAbilBitmap, "ERROR IN WRITING SERVICE FLOORS ENABLED ");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteServiceFloorsAbilBitmap, 0, _cardInfo.serviceFloorsAbilBitmap, "ERROR IN WRITING SERVICE FLOORS ENABLED ");
             }
         }
 
@@ -2741,24 +2741,24 @@ namespace LibSelravan
                         Int32 i;
                         for (i = 0; i < 64; i++)
                         {
-                            if (((this._cardInfo.commonAreasAbilBitmap >> i) & (UInt64)0x01) == (UInt64)0x01)
+                            if (((this._cardInfo.commonAreasAbilBitmap >> i) & 1) == 1)
                             {
                                 serviceCommonAreasAbilitationString += (i + 1).ToString()+ "  ";
                             }
                         }
                     }
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, ((Int32)1), _cardInfo.commonAreasAbilBitmap, "NEW SERVICE CARD COMMON AREAS ENABLED : " + serviceCommonAreasAbilitationString);
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, 1, _cardInfo.commonAreasAbilBitmap, "NEW SERVICE CARD COMMON AREAS ENABLED : " + serviceCommonAreasAbilitationString);
                 }
                 else
                 {
                     this._cardInfo.commonAreasAbilBitmap = 0;
-                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, ((Int32)0), _cardInfo.commonAreasAbilBitmap, "ERROR IN WRITING SERVICE CARD COMMON AREAS ENABLED  ");
+                    this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, 0, _cardInfo.commonAreasAbilBitmap, "ERROR IN WRITING SERVICE CARD COMMON AREAS ENABLED  ");
                 }
             }
             else
             {
                 this._cardInfo.commonAreasAbilBitmap = 0;
-                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, ((Int32)0), _cardInfo.commonAreasAbilBitmap, "ERROR IN WRITING SERVICE CARD COMMON AREAS ENABLED  ");
+                this.manageAndPropagateEvent(SelravanCommandType.CommandWriteCommonAreasAbilBitmap, 0, _cardInfo.commonAreasAbilBitmap, "ERROR IN WRITING SERVICE CARD COMMON AREAS ENABLED  ");
             }
         }
 
@@ -2772,11 +2772,11 @@ namespace LibSelravan
             {
                 if (!internalCommandWriteWord(i, rawMapWords[i]))
                 {
-                    manageAndPropagateEvent(SelravanCommandType.CommandWriteWholeCard, ((Int32)0), _cardInfo, "WRITE WORD WHOLE CARD ERROR");
+                    manageAndPropagateEvent(SelravanCommandType.CommandWriteWholeCard, 0, _cardInfo, "WRITE WORD WHOLE CARD ERROR");
                     return false;
                 }
             }
-            manageAndPropagateEvent(SelravanCommandType.CommandWriteWholeCard, ((Int32)1), _cardInfo, "WRITE WORD WHOLE CARD EXECUTED");
+            manageAndPropagateEvent(SelravanCommandType.CommandWriteWholeCard, 1, _cardInfo, "WRITE WORD WHOLE CARD EXECUTED");
             return true;
         }
 
@@ -3253,7 +3253,7 @@ namespace LibSelravan
             this.bEventHandlerSuspended = false;
             ushort raw_uniqueroomcode = _cardInfo.uniqueRoomCode;
             ushort actualValue = (ushort)(raw_uniqueroomcode & 0x00ff);
-            _cardInfo.roomNumber = (byte)((((int)actualValue) & 0x00ff) + 1);
+            _cardInfo.roomNumber = (byte)((actualValue & 0x00ff) + 1);
             Int32 newValue = actualValue + 1;
             // The room is stepped within 0 to 127 and written into the low byte of the room code.
             if (newValue == 128)
@@ -3274,7 +3274,7 @@ namespace LibSelravan
             this.bEventHandlerSuspended = false;
             ushort raw_uniqueroomcode = _cardInfo.uniqueRoomCode;
             ushort actualValue = (ushort)(raw_uniqueroomcode & 0x00ff);
-            _cardInfo.roomNumber = (byte)((((int)actualValue) & 0x00ff) + 1);
+            _cardInfo.roomNumber = (byte)((actualValue & 0x00ff) + 1);
             Int32 newValue = actualValue - 1;
             if (newValue == -1)
             {
@@ -3356,7 +3356,7 @@ namespace LibSelravan
             this.addSingleCommandInQueue(cmd1);
             Thread.Sleep(500);
             this.bEventHandlerSuspended = false;
-            UInt64 newCommonAreasAbilBitmap = _cardInfo.commonAreasAbilBitmap + (UInt64)1;
+            UInt64 newCommonAreasAbilBitmap = _cardInfo.commonAreasAbilBitmap + 1;
             if (newCommonAreasAbilBitmap == 0x10000)
             {
                 newCommonAreasAbilBitmap = 0;
@@ -3415,7 +3415,7 @@ namespace LibSelravan
             }
             else
             {
-                tmpWord[2] = (byte)0x00;
+                tmpWord[2] = 0x00;
             }
             // If floor or subplant is 0, the whole top byte is written as 0.
             if (cardData.floorNumber > 0 && cardData.subPlantCode > 0)
@@ -3424,24 +3424,24 @@ namespace LibSelravan
             }
             else
             {
-                tmpWord[3] = (byte)0x00;
+                tmpWord[3] = 0x00;
             }
             localMap.setBytesInside32BitWord(tmpWord, 3);
 
             tmpWord[0] = (byte)(cardData.guestNumber & 0x00ff);
             tmpWord[1] = (byte)(cardData.guestNumber >> 8);
-            tmpWord[2] = (byte)(cardData.serviceSubPlantsAbilBitmap);
-            tmpWord[3] = (byte)cardData.cardType;
+            tmpWord[2] = cardData.serviceSubPlantsAbilBitmap;
+            tmpWord[3] = cardData.cardType;
             localMap.setBytesInside32BitWord(tmpWord, 4);
 
             // On master cards, word 5 holds the configured common area in byte 1 and the
             // configured pay area in byte 4, instead of a date.
             if ((cardData.cardType == (Int32)SelravanSerialManager.cardType.MASTER) || (cardData.cardType == (Int32)SelravanSerialManager.cardType.SUBMASTER))
             {
-                tmpWord[0] = (byte)cardData.masterCommonAreaConfigured;
-                tmpWord[1] = (byte)0x00;
-                tmpWord[2] = (byte)0x00;
-                tmpWord[3] = (byte)cardData.masterPayAreaConfigured;
+                tmpWord[0] = cardData.masterCommonAreaConfigured;
+                tmpWord[1] = 0x00;
+                tmpWord[2] = 0x00;
+                tmpWord[3] = cardData.masterPayAreaConfigured;
                 localMap.setBytesInside32BitWord(tmpWord, 5);
             }
             else
@@ -3508,7 +3508,7 @@ namespace LibSelravan
             localMap.setBytesInside32BitWord(tmpWord, 13);
             // The common-area bitmap is split with the low 32 bits in word 18 and the high 32 bits
             // in word 19, least significant byte first.
-            tmpWord[0] = (byte)(cardData.commonAreasAbilBitmap & (UInt64)0xff);
+            tmpWord[0] = (byte)(cardData.commonAreasAbilBitmap & 0xff);
             tmpWord[1] = (byte)(cardData.commonAreasAbilBitmap >> 8);
             tmpWord[2] = (byte)(cardData.commonAreasAbilBitmap >> 16);
             tmpWord[3] = (byte)(cardData.commonAreasAbilBitmap >> 24);
