@@ -107,7 +107,6 @@ namespace LibSelravan
         {
             try
             {
-                var pkPreviousColor = Console.ForegroundColor;
                 HttpListenerContext context = httpListener.EndGetContext(result);
                 HttpListenerResponse response = context.Response;
                 

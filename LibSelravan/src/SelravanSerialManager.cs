@@ -1072,8 +1072,7 @@ namespace LibSelravan
         private void internalCommandReadByte(Byte byteAddress)
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             parameter[0] = byteAddress;
             Byte[] cmd = buildCommand(0x01, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
@@ -1119,8 +1118,7 @@ namespace LibSelravan
         private void internalCommandReadWord(Byte wordNumber)
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Word n starts at byte address n×4. The address is a single byte, so word numbers
             // above 63 wrap around.
             parameter[0] = (byte)(wordNumber*4);
@@ -1161,8 +1159,7 @@ namespace LibSelravan
         private void internalCommandReadValidityStart()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte address 24 is word 6, the validity start. Its bytes 2 to 4 hold the date, which
             // carries no hour; if any of them is 0xFF, the card is treated as having no start date.
             parameter[0] = 24;
@@ -1200,8 +1197,7 @@ namespace LibSelravan
         private void internalCommandReadValidityEnd()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte address 20 is word 5, the validity end.
             parameter[0] = 20;
             Byte[] cmd = buildCommand(0x11, parameter);
@@ -1238,8 +1234,7 @@ namespace LibSelravan
         private void internalCommandReadPlantCode()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte address 12 is word 3. Its low half holds the plant code, stored low byte first.
             parameter[0] = 12;
             Byte[] cmd = buildCommand(0x11, parameter);
@@ -1265,8 +1260,7 @@ namespace LibSelravan
         private void internalCommandReadFloorNumber()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             parameter[0] = 12;
             Byte[] cmd = buildCommand(0x11, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
@@ -1291,8 +1285,7 @@ namespace LibSelravan
         private void internalCommandReadUniqueRoomCode()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             parameter[0] = 12;
             Byte[] cmd = buildCommand(0x11, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
@@ -1318,8 +1311,7 @@ namespace LibSelravan
         private void internalCommandReadSubPlantCode()
         {
             bool nak = false;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte 0x0F is the top byte of word 3. Its high nibble holds the zero-based subplant.
             parameter[0] = 0x0f;
             Byte[] cmd = buildCommand(0x01, parameter);
@@ -1345,8 +1337,7 @@ namespace LibSelravan
         private void internalCommandReadGuestNumber()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             parameter[0] = 16;
             Byte[] cmd = buildCommand(0x11, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
@@ -1371,8 +1362,7 @@ namespace LibSelravan
         private void internalCommandReadCardType()
         {
             bool nak;
-            Byte[] parameter = new Byte[]{};
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte address 19 is the top byte of word 4, which holds the card type.
             parameter[0] = 19;
             string cardtypeString = "";
@@ -1417,8 +1407,7 @@ namespace LibSelravan
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
             if (nak == false)
             {
-                Byte[] DSN = new Byte[]{};
-                DSN = new Byte[4];
+                Byte[] DSN = new Byte[4];
                 DSN[0] = rispo[2];
                 DSN[1] = rispo[3];
                 DSN[2] = rispo[4];
@@ -1443,8 +1432,7 @@ namespace LibSelravan
         private void internalCommandReadMasterCommonArea()
         {
             bool nak;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte 0x14 is the low byte of word 5, which holds the configured common area on
             // master cards.
             parameter[0] = 0x14;
@@ -1465,8 +1453,7 @@ namespace LibSelravan
         private void internalCommandReadMasterPayArea()
         {
             bool nak;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             parameter[0] = 0x17;
             Byte[] cmd = buildCommand(0x01, parameter);
             Byte[] rispo = sendCommandAndWaitResponse(cmd, out nak);
@@ -1485,8 +1472,7 @@ namespace LibSelravan
         private void internalCommandReadServiceSubplantsAllowed()
         {
             bool nak;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte 0x12 is byte 2 of word 4, the service subplant bitmap.
             parameter[0] = 0x12;
             string serviceSubplantAbilitationString = "";
@@ -1522,8 +1508,7 @@ namespace LibSelravan
         private void internalCommandReadServiceFloorsAbilBitmap()
         {
             bool nak;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Byte 0x34 is word 13. Its low half holds the service floor bitmap.
             parameter[0] = 0x34;
             string serviceFloorAbilitationString = "";
@@ -1559,8 +1544,7 @@ namespace LibSelravan
         private void internalCommandReadCommonAreasAbilBitmap()
         {
             bool nak;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             // Words 18 (0x48) and 19 (0x4C) hold the low and high 32 bits of the common-area
             // bitmap. Both reads must succeed, or the cached bitmap is set to 0.
             parameter[0] = 0x48;
@@ -1611,8 +1595,7 @@ namespace LibSelravan
         private void internalCommandReadPayAreaData(ushort payAreaNumber)
         {
             bool nak;
-            Byte[] parameter = new Byte[] { };
-            parameter = new Byte[1];
+            Byte[] parameter = new Byte[1];
             DateTime expDate = DateTime.Now;
             // Area n lives at byte 0x60 + (n−1)×4. For example, area 1 is at 0x60 (word 24) and
             // area 8 is at 0x7C (word 31). Area numbers outside 1 to 8 match no case below.
@@ -1725,9 +1708,6 @@ namespace LibSelravan
         {
             try
             {
-                Byte[] parameter = new Byte[] { };
-                parameter = new Byte[1];
-                parameter[0] = 16;
                 bool nak = true;
                 Byte[] rispo = sendCommandOnSerialPortAndWaitResponse(buildCommand(0x14, null), 4, out nak);
                 Thread.Sleep(100);

@@ -76,15 +76,6 @@ namespace LibSelravan
 
         public void TCPServerSerialEventHandler(SelravanCommandType commandType, object operationResult, object dataResult, String message)
         {
-            if (commandType == SelravanCommandType.CommandReadWholeCard)
-            {
-                if (dataResult != null)
-                {
-                    SelravanCardData resultData = (SelravanCardData)dataResult;
-                    String debug = "\r\nCARDTYPE:" + resultData.cardType.ToString();
-                }
-            }
-
             if (this.isStarted)
             {
                 if (this.tcpClientsForSingleConnections.Count > 0)
@@ -241,7 +232,6 @@ namespace LibSelravan
 
                             byte[] buffer = new byte[tcpClient.Available];
 
-                            int n = tcpClient.Available;
                             int numRead = netStream.Read(buffer, 0, buffer.Length);
 
                             enqueueNewBytesOnPendingBuffer(buffer, numRead);
@@ -253,7 +243,6 @@ namespace LibSelravan
                                 if (msgComplete != null)
                                 {
                                     String binString = asciiEncoder.GetString(msgComplete, 0, msgComplete.Length);
-                                    String bufferTag = (binString.Length >= 4) ? binString.Substring(1, 3) : "";
 
                                     Console.ForegroundColor = ConsoleColor.Yellow;
                                     Console.WriteLine("[" + DateTime.Now.ToString() + "] - " + PREFIX + " [" + remoteEndPoint + "] Extracted message of (" + msgComplete.Length.ToString() + ") bytes:" + binString);

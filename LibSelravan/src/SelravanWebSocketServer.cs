@@ -135,8 +135,6 @@ namespace LibSelravan
 
         public void propagateToAllConnectedWebSockets (byte[] message)
         {
-            UTF8Encoding utf8 = new UTF8Encoding();
-
             lock (this.websocketsForSingleConnections)
             {
                 for (int i = 0; i < this.websocketsForSingleConnections.Count; i++)
@@ -153,15 +151,6 @@ namespace LibSelravan
 
         public void WebSocketServerSerialEventHandler(SelravanCommandType commandType, object operationResult, object dataResult, String message)
         {
-            if (commandType == SelravanCommandType.CommandReadWholeCard)
-            {
-                if (dataResult != null)
-                {
-                    SelravanCardData resultData = (SelravanCardData)dataResult;
-                    String debug = "\r\nCARDTYPE:" + resultData.cardType.ToString();
-                }
-            }
-
             if (this.isStarted)
             {
                 if (this.websocketsForSingleConnections.Count > 0)
