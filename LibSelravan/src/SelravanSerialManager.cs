@@ -325,9 +325,8 @@ namespace LibSelravan
                             Console.WriteLine("[" + System.DateTime.Now.ToString() + "]         VALID TO               : " + cardProps.cardValidityTo.ToString());
                         }
                     }
-                    // Types 1 and 5 are GUEST and SUPERGUEST, the only types tied to one
-                    // particular room.
-                    if ((cardProps.cardType == 1) || (cardProps.cardType == 5))
+                    // GUEST and SUPERGUEST are the only types tied to one particular room.
+                    if ((cardProps.cardType == (Int32)SelravanSerialManager.cardType.GUEST) || (cardProps.cardType == (Int32)SelravanSerialManager.cardType.SUPERGUEST))
                     {
                         Console.WriteLine("[" + System.DateTime.Now.ToString() + "]         CARD SUBPLANT CODE     : " + cardProps.subPlantCode.ToString("X4"));
                         Console.WriteLine("[" + System.DateTime.Now.ToString() + "]         CARD FLOOR NUMBER      : " + cardProps.floorNumber.ToString("X4"));

@@ -25,10 +25,10 @@ namespace SelravanManager
         public static int                                      optionTCPPort = 7001;
         public static int                                      optionWSPort = 14001;
         public static int                                      optionHTTPPort = 8080;
-        public static int                                      optionBaudrate = 115200;
-        public static int                                      optionDataBits = 8;
-        public static char                                     optionParity = 'N';
-        public static byte optionStopBits = 1;
+        public static int                                      optionBaudrate = SelravanSerialManager.DEFAULT_BAUDRATE;
+        public static int                                      optionDataBits = SelravanSerialManager.DEFAULT_DATABITS;
+        public static char                                     optionParity = SelravanSerialManager.DEFAULT_PARITY;
+        public static byte optionStopBits = SelravanSerialManager.DEFAULT_STOPBITS;
         public static Boolean globalSessionLocked = false;
         public static int globalSessionLockedDuration = 0;
         public static String           optionsFileName = "scralbmanagersettings.ini";
