@@ -124,8 +124,8 @@ namespace SelravanManager
             tHideConsoleOnBootup.Start();
 
             //Launch a thread that periodically update GUI with current status of controller on communication layers
-            Thread tA = new Thread(checkProcedure);
-            tA.Start();
+            Thread tCheckProcedure = new Thread(checkProcedure);
+            tCheckProcedure.Start();
 
             //Boot Form GUI
             Application.EnableVisualStyles();
